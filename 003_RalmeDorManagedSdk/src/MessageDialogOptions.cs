@@ -7,7 +7,7 @@ namespace RalmeDor.ManagedSdk
     public MessageDialogButtons Buttons { get; init; } =
       MessageDialogButtons.Ok;
     public MessageDialogSeverity Severity { get; init; } =
-      MessageDialogSeverity.None;
+      MessageDialogSeverity.Information;
     /// <summary>
     /// DefaultButton has no initializer, so it is 0 unless set.
     /// </summary>

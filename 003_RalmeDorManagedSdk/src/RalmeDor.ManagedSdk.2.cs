@@ -161,7 +161,8 @@ public enum FileOperationKind
 public enum FileOperationOptions
 {
     None = 0,
-    OverwriteExisting = 1 << 0
+    OverwriteExisting = 1 << 0,
+    CreateDestinationDirectory = 1 << 1
 }
 
 /// <summary>

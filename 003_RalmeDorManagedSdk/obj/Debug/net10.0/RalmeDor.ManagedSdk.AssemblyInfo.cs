@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("RalmeDor.ManagedSdk")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2a84534df8ec0dc10895ad0425ad825c7719dc0e")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d0040153c45c6cd447748418de6f58f9c28cf75a")]
 [assembly: System.Reflection.AssemblyProductAttribute("RalmeDor.ManagedSdk")]
 [assembly: System.Reflection.AssemblyTitleAttribute("RalmeDor.ManagedSdk")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
