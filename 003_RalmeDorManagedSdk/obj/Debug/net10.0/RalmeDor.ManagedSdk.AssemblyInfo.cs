@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("RalmeDor.ManagedSdk")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d0040153c45c6cd447748418de6f58f9c28cf75a")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+0f30b2b801d1f4709543005eb1b83951fb712d0f")]
 [assembly: System.Reflection.AssemblyProductAttribute("RalmeDor.ManagedSdk")]
 [assembly: System.Reflection.AssemblyTitleAttribute("RalmeDor.ManagedSdk")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
