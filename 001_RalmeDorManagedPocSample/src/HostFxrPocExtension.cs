@@ -93,7 +93,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
             // result means that bridge failed and initialization throws.
             ProviderFileInfo info = context.Files.GetInfo(@"C:\Source\focus.txt")
                 ?? throw new InvalidOperationException("The native smoke provider did not return file metadata.");
-            byte[] preview = context.Files.ReadAllBytes(info.Path, maxBytes: 1024);
+            byte[] preview = context.Files.ReadAllBytes(info.Path, maximumBytes: 1024);
             context.Log(ExtensionLogLevel.Information,
                 $"C# POC provider-aware read returned {preview.Length} byte(s) for '{info.Name}'.");
             using (IExtensionProgress progress = lifetime.CreateProgress(new ExtensionProgressDefinition(
@@ -380,7 +380,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         {
             // This item can be a provider/archive/server-relative token. Resolve it through
             // RalmeDor so archives and plugins work exactly like the host's own command.
-            string source = context.Panels.GetFocusedItem(PanelReference.Source, resolveFullPath: true) ?? string.Empty;
+            string source = context.Panels.GetFocusedItem(PanelReference.Source, fullPath: true) ?? string.Empty;
             // Whitespace-only results count as no focused item, the same as null.
             if (string.IsNullOrWhiteSpace(source))
             {
@@ -549,7 +549,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         ContextMenuInvocation invocation, ICommandStateContext context)
     {
         if (!string.Equals(commandId, InspectPanelsCommandId, StringComparison.Ordinal))
-            return new ContextMenuCommandState(false);
+            return new ContextMenuCommandState(false, false, false);
 
         // Shown on a panel background or when at least one item was clicked; the checked state is
         // set only after an inspect-panels report has been produced.
@@ -615,10 +615,10 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
             return CustomCommandResult.NotHandled;
         // A missing TEXT argument fails with code 87, while UPPER is optional and defaults to
         // false.
-        if (!command.Arguments.TryGetValue("TEXT", out CustomCommandArgument? text))
+        if (!command.Arguments.TryGetValue("TEXT", out CustomCommandArgument text))
             return new CustomCommandResult(false, 87);
 
-        bool upper = command.Arguments.TryGetValue("UPPER", out CustomCommandArgument? requestedUpper) && requestedUpper.IsTrue;
+        bool upper = command.Arguments.TryGetValue("UPPER", out CustomCommandArgument requestedUpper) && requestedUpper.IsTrue;
         // For example, TEXT "ab" with UPPER true and content path "C:\x" gives "AB|C:\x".
         string value = (upper ? text.Value.ToUpperInvariant() : text.Value) + "|" + command.Content.Path;
         context.Log(ExtensionLogLevel.Information, $"C# POC Custom Command returned '{value}'.");
@@ -631,13 +631,13 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         if (function.Id != ScriptFunctionId || function.Name != ScriptFunctionName)
             return ScriptFunctionResult.NotHandled;
         // Exactly three parameters, typed number, string and array, are required; any other shape
-        // returns InvalidParameterDataType.
+        // returns InvalidParameter.
         if (function.Parameters.Count != 3 ||
             function.Parameters[0].Type != ScriptFunctionDataType.Number ||
             function.Parameters[1].Type != ScriptFunctionDataType.String ||
             function.Parameters[2].Type != ScriptFunctionDataType.Array)
         {
-            return new ScriptFunctionResult(false, ScriptFunctionError.InvalidParameterDataType);
+            return new ScriptFunctionResult(false, ScriptFunctionError.InvalidParameter);
         }
 
         // The capacity of 2 is only a starting size; AddRange grows the list for the array items.
@@ -716,7 +716,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
 
     private static void SaveLegacyAndSessionState(IExtensionContext context, PanelSnapshot source)
     {
-        int previousCount = context.ApplicationConfig.GetInt32("ManagedPoc", "ExecutionCount", 0, writeWhenMissing: true);
+        int previousCount = context.ApplicationConfig.GetInt32("ManagedPoc", "ExecutionCount", 0, create: true);
         // The default is written when the value is missing, so a first read of 0 must leave the
         // configuration marked as changed.
         if (IsAcceptanceRun && previousCount == 0 && !context.ApplicationConfig.IsChanged)
@@ -726,18 +726,18 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         // The POC does not retain the native handle; post an explicit UI-thread save.
         context.Ui.Post(uiContext =>
         {
-            uiContext.ApplicationConfig.Save(refreshInMemory: false);
+            uiContext.ApplicationConfig.Save(force: false);
             uiContext.Log(ExtensionLogLevel.Information, "C# POC legacy application configuration flushed.");
         });
 
         string sourcePath = source.CurrentPath;
         uint build = context.GetHostInformation().BuildNumber;
-        context.SessionConfig.SetString("ManagedPoc", "LastSourcePath", sourcePath, protect: false);
-        context.SessionConfig.SetUInt32("ManagedPoc", "LastBuild", build, protect: false);
+        context.SessionConfig.SetString("ManagedPoc", "LastSourcePath", sourcePath, history: false);
+        context.SessionConfig.SetUInt32("ManagedPoc", "LastBuild", build, history: false);
         // Reads back the two values just written in the same call, so a false value means the
         // session store did not keep them.
-        bool roundTrip = context.SessionConfig.GetString("ManagedPoc", "LastSourcePath", protected_: false) == sourcePath &&
-            context.SessionConfig.GetUInt32("ManagedPoc", "LastBuild", 0, protected_: false) == build;
+        bool roundTrip = context.SessionConfig.GetString("ManagedPoc", "LastSourcePath", history: false) == sourcePath &&
+            context.SessionConfig.GetUInt32("ManagedPoc", "LastBuild", 0, history: false) == build;
         context.Log(ExtensionLogLevel.Information,
             $"C# POC legacy/session configuration updated; previous legacy count={previousCount}; " +
             $"session round-trip={roundTrip}.");

@@ -338,8 +338,8 @@ internal static class ManagedHostServiceExamples
             progress = lifetime.CreateProgress(new ExtensionProgressDefinition(
                 "Managed background work",
                 "Running a cancellable managed SDK sample",
-                totalWork: 50,
-                unit: ExtensionProgressUnit.Items));
+                Maximum: 50,
+                Unit: ExtensionProgressUnit.Items));
         });
 
         IExtensionLifetime capturedLifetime = lifetime
@@ -496,7 +496,7 @@ internal static class ManagedHostServiceExamples
         cancellationToken.ThrowIfCancellationRequested();
         // A host-side cancellation, such as the user cancelling the operation, surfaces as
         // OperationCanceledException so callers handle it like token cancellation.
-        if (result.Outcome == FileOperationOutcome.Cancelled)
+        if (result.Outcome == FileOperationOutcome.Canceled)
         {
             throw new OperationCanceledException($"{operationName} was cancelled.");
         }

@@ -31,8 +31,8 @@ public sealed class ManagedPocFileProperties : IFilePropertyProviderExtension
             NameLength,
             "Managed name length",
             "Managed POC",
-            FilePropertyDataType.Int64,
-            FilePropertyOptions.Visible | FilePropertyOptions.Computed | FilePropertyOptions.Persistent,
+            FilePropertyDataType.Number,
+            FilePropertyOptions.None,
             "Number of characters in the file name.",
             defaultWidth: 90,
             alignment: FilePropertyAlignment.Right));
@@ -41,7 +41,7 @@ public sealed class ManagedPocFileProperties : IFilePropertyProviderExtension
             "Managed extension",
             "Managed POC",
             FilePropertyDataType.String,
-            FilePropertyOptions.Visible | FilePropertyOptions.Computed | FilePropertyOptions.ExecuteEnabled,
+            FilePropertyOptions.Executable,
             "File extension returned by the C# sample provider.",
             defaultWidth: 110));
         registration.Define(new FilePropertyDefinition(
@@ -49,7 +49,7 @@ public sealed class ManagedPocFileProperties : IFilePropertyProviderExtension
             "Managed size (KiB)",
             "Managed POC",
             FilePropertyDataType.Double,
-            FilePropertyOptions.Visible | FilePropertyOptions.Hidden | FilePropertyOptions.Computed,
+            FilePropertyOptions.NotInMenu,
             "File size in kibibytes returned as a double.",
             defaultWidth: 110,
             alignment: FilePropertyAlignment.Right));
@@ -58,7 +58,7 @@ public sealed class ManagedPocFileProperties : IFilePropertyProviderExtension
             "Managed last write",
             "Managed POC",
             FilePropertyDataType.DateTime,
-            FilePropertyOptions.Visible | FilePropertyOptions.Computed,
+            FilePropertyOptions.None,
             "Copied last-write timestamp returned through the managed provider.",
             defaultWidth: 180));
     }
@@ -94,7 +94,7 @@ public sealed class ManagedPocFileProperties : IFilePropertyProviderExtension
 
     public string? FormatDisplayValue(string propertyId, FilePropertyValue value, IFilePropertyProviderContext context)
     {
-        return propertyId == NameLength && value.DataType == FilePropertyDataType.Int64
+        return propertyId == NameLength && value.DataType == FilePropertyDataType.Number
             ? $"{value.Number} characters"
             : null;
     }
@@ -107,13 +107,13 @@ public sealed class ManagedPocFileProperties : IFilePropertyProviderExtension
     {
         if (request.PropertyId != Extension)
         {
-            return FilePropertyExecuteResult.Unhandled;
+            return FilePropertyExecuteResult.NotHandled;
         }
 
         context.Log(ExtensionLogLevel.Debug, "C# POC file-property execute action requested the RalmeDor website.");
         return IsAcceptanceRun || context.Launcher.Open("https://file-manager.example/")
             ? FilePropertyExecuteResult.Handled
-            : FilePropertyExecuteResult.Unhandled;
+            : FilePropertyExecuteResult.NotHandled;
     }
 
     public void Dispose()
