@@ -66,6 +66,57 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
     private int _closeWorkspaceDispatchCount;
     private int _workspaceOpen;
 
+    /// <summary>
+    /// Declares what this class handles: the seven Tools-menu commands, the inspect-panels context
+    /// entry, the workspace tab entry, the workspace keyboard context, the Echo custom command, the
+    /// script function and the file handler.
+    /// </summary>
+    public void Register(IExtensionRegistration registration)
+    {
+        foreach ((string id, string name, string description) in new[]
+        {
+            (CommandId, "Managed .NET sample", "Shows the C# proof-of-concept dialog with the source and target panel paths."),
+            (AdvancedWorkspaceCommandId, "Managed WPF panel workspace", "Opens the managed WPF workspace for the copied panel selections and host service examples."),
+            (CloseWorkspaceCommandId, "Close managed windows", "Closes the managed WPF workspace and the keyboard sample dialog."),
+            (InspectPanelsCommandId, "Inspect panels", "Reports the path, focus, selection and tabs of the source and target panels."),
+            (CopySourcePathCommandId, "Copy source path", "Copies the source panel's path to the clipboard after the sample's prompt and dialog examples."),
+            (CopyFocusedItemCommandId, "Copy focused item", "Copies the source panel's focused item to a chosen folder with RalmeDor's file-operation engine."),
+            (ConfigureCommandId, "Configure managed .NET sample", "Sets the display label stored in this extension's typed settings.")
+        })
+        {
+            registration.Commands.Define(new CommandDefinition(id, name, description));
+            registration.Menus.Add(new MenuPlacementDefinition(id, ApplicationMenu.Tools));
+        }
+
+        registration.Menus.Add(new ContextMenuPlacementDefinition(InspectPanelsCommandId, ContextMenuTarget.ExplorerPanel));
+        registration.Menus.Add(new TabContextMenuPlacementDefinition(AdvancedWorkspaceCommandId));
+
+        IKeyboardContextRegistration workspace = registration.Keyboard.CreateContext(new KeyboardContextDefinition(
+            WorkspaceKeyboardContextId, KeyboardContextType.Dialog, "Managed WPF workspace"));
+        workspace.Define(new KeyboardBindingDefinition(AdvancedWorkspaceCommandId, "Managed .NET sample",
+            [new KeyboardShortcut(VirtualKeyCode.M, KeyboardModifiers.Control | KeyboardModifiers.Shift)]));
+        workspace.Define(new KeyboardBindingDefinition(CloseWorkspaceCommandId, "Managed .NET sample",
+            [new KeyboardShortcut(VirtualKeyCode.W, KeyboardModifiers.Control)]));
+
+        registration.CustomCommands.GetOrCreateNamespace(CustomCommandNamespace).Define(new CustomCommandDefinition(
+            CustomCommandName,
+            "Returns TEXT, upper-cased when UPPER is set, followed by '|' and the content path.",
+            CustomCommandContentKind.Path,
+            Options:
+            [
+                new CustomCommandOptionDefinition("TEXT", CustomCommandOptionKind.Text, "Text to echo.", Required: true),
+                new CustomCommandOptionDefinition("UPPER", CustomCommandOptionKind.Boolean, "Upper-case the echoed text.")
+            ]));
+
+        registration.ScriptFunctions.Define(new ScriptFunctionDefinition(
+            ScriptFunctionId,
+            ScriptFunctionName,
+            ScriptFunctionDataType.Array,
+            [ScriptFunctionDataType.Number, ScriptFunctionDataType.String, ScriptFunctionDataType.Array]));
+
+        registration.FileHandlers.Define(new FileHandlerDefinition(FileHandlerKind.Viewer, "Managed .NET sample viewer", "*.txt"));
+    }
+
     public bool Initialize(IExtensionContext context)
     {
         HostInformation host = context.GetHostInformation();
