@@ -695,7 +695,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         var results = new List<ScriptFunctionValue>(2)
         {
             ScriptFunctionValue.FromNumber(checked(function.Parameters[0].Number + 1)),
-            ScriptFunctionValue.FromString(function.Parameters[1].Text.ToUpperInvariant())
+            ScriptFunctionValue.FromString(function.Parameters[1].Text!.ToUpperInvariant())
         };
         // The array's items are added flat after the first two values; for example (4, "ab", [x,
         // y]) gives [5, "AB", x, y].
