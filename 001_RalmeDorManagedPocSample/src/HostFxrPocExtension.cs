@@ -66,6 +66,57 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
     private int _closeWorkspaceDispatchCount;
     private int _workspaceOpen;
 
+    /// <summary>
+    /// Declares what this class handles: the seven Tools-menu commands, the inspect-panels context
+    /// entry, the workspace tab entry, the workspace keyboard context, the Echo custom command, the
+    /// script function and the file handler.
+    /// </summary>
+    public void Register(IExtensionRegistration registration)
+    {
+        foreach ((string id, string name, string description) in new[]
+        {
+            (CommandId, "Managed .NET sample", "Shows the C# proof-of-concept dialog with the source and target panel paths."),
+            (AdvancedWorkspaceCommandId, "Managed WPF panel workspace", "Opens the managed WPF workspace for the copied panel selections and host service examples."),
+            (CloseWorkspaceCommandId, "Close managed windows", "Closes the managed WPF workspace and the keyboard sample dialog."),
+            (InspectPanelsCommandId, "Inspect panels", "Reports the path, focus, selection and tabs of the source and target panels."),
+            (CopySourcePathCommandId, "Copy source path", "Copies the source panel's path to the clipboard after the sample's prompt and dialog examples."),
+            (CopyFocusedItemCommandId, "Copy focused item", "Copies the source panel's focused item to a chosen folder with RalmeDor's file-operation engine."),
+            (ConfigureCommandId, "Configure managed .NET sample", "Sets the display label stored in this extension's typed settings.")
+        })
+        {
+            registration.Commands.Define(new CommandDefinition(id, name, description));
+            registration.Menus.Add(new MenuPlacementDefinition(id, ApplicationMenu.Tools));
+        }
+
+        registration.Menus.Add(new ContextMenuPlacementDefinition(InspectPanelsCommandId, ContextMenuTarget.ExplorerPanel));
+        registration.Menus.Add(new TabContextMenuPlacementDefinition(AdvancedWorkspaceCommandId));
+
+        IKeyboardContextRegistration workspace = registration.Keyboard.CreateContext(new KeyboardContextDefinition(
+            WorkspaceKeyboardContextId, KeyboardContextType.Dialog, "Managed WPF workspace"));
+        workspace.Define(new KeyboardBindingDefinition(AdvancedWorkspaceCommandId, "Managed .NET sample",
+            [new KeyboardShortcut(VirtualKeyCode.M, KeyboardModifiers.Control | KeyboardModifiers.Shift)]));
+        workspace.Define(new KeyboardBindingDefinition(CloseWorkspaceCommandId, "Managed .NET sample",
+            [new KeyboardShortcut(VirtualKeyCode.W, KeyboardModifiers.Control)]));
+
+        registration.CustomCommands.GetOrCreateNamespace(CustomCommandNamespace).Define(new CustomCommandDefinition(
+            CustomCommandName,
+            "Returns TEXT, upper-cased when UPPER is set, followed by '|' and the content path.",
+            CustomCommandContentKind.Path,
+            Options:
+            [
+                new CustomCommandOptionDefinition("TEXT", CustomCommandOptionKind.Text, "Text to echo.", Required: true),
+                new CustomCommandOptionDefinition("UPPER", CustomCommandOptionKind.Boolean, "Upper-case the echoed text.")
+            ]));
+
+        registration.ScriptFunctions.Define(new ScriptFunctionDefinition(
+            ScriptFunctionId,
+            ScriptFunctionName,
+            ScriptFunctionDataType.Array,
+            [ScriptFunctionDataType.Number, ScriptFunctionDataType.String, ScriptFunctionDataType.Array]));
+
+        registration.FileHandlers.Define(new FileHandlerDefinition(FileHandlerKind.Viewer, "Managed .NET sample viewer", "*.txt"));
+    }
+
     public bool Initialize(IExtensionContext context)
     {
         HostInformation host = context.GetHostInformation();
@@ -93,7 +144,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
             // result means that bridge failed and initialization throws.
             ProviderFileInfo info = context.Files.GetInfo(@"C:\Source\focus.txt")
                 ?? throw new InvalidOperationException("The native smoke provider did not return file metadata.");
-            byte[] preview = context.Files.ReadAllBytes(info.Path, maxBytes: 1024);
+            byte[] preview = context.Files.ReadAllBytes(info.Path, maximumBytes: 1024);
             context.Log(ExtensionLogLevel.Information,
                 $"C# POC provider-aware read returned {preview.Length} byte(s) for '{info.Name}'.");
             using (IExtensionProgress progress = lifetime.CreateProgress(new ExtensionProgressDefinition(
@@ -380,7 +431,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         {
             // This item can be a provider/archive/server-relative token. Resolve it through
             // RalmeDor so archives and plugins work exactly like the host's own command.
-            string source = context.Panels.GetFocusedItem(PanelReference.Source, resolveFullPath: true) ?? string.Empty;
+            string source = context.Panels.GetFocusedItem(PanelReference.Source, fullPath: true) ?? string.Empty;
             // Whitespace-only results count as no focused item, the same as null.
             if (string.IsNullOrWhiteSpace(source))
             {
@@ -549,7 +600,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         ContextMenuInvocation invocation, ICommandStateContext context)
     {
         if (!string.Equals(commandId, InspectPanelsCommandId, StringComparison.Ordinal))
-            return new ContextMenuCommandState(false);
+            return new ContextMenuCommandState(false, false, false);
 
         // Shown on a panel background or when at least one item was clicked; the checked state is
         // set only after an inspect-panels report has been produced.
@@ -615,10 +666,10 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
             return CustomCommandResult.NotHandled;
         // A missing TEXT argument fails with code 87, while UPPER is optional and defaults to
         // false.
-        if (!command.Arguments.TryGetValue("TEXT", out CustomCommandArgument? text))
+        if (!command.Arguments.TryGetValue("TEXT", out CustomCommandArgument text))
             return new CustomCommandResult(false, 87);
 
-        bool upper = command.Arguments.TryGetValue("UPPER", out CustomCommandArgument? requestedUpper) && requestedUpper.IsTrue;
+        bool upper = command.Arguments.TryGetValue("UPPER", out CustomCommandArgument requestedUpper) && requestedUpper.IsTrue;
         // For example, TEXT "ab" with UPPER true and content path "C:\x" gives "AB|C:\x".
         string value = (upper ? text.Value.ToUpperInvariant() : text.Value) + "|" + command.Content.Path;
         context.Log(ExtensionLogLevel.Information, $"C# POC Custom Command returned '{value}'.");
@@ -631,20 +682,20 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         if (function.Id != ScriptFunctionId || function.Name != ScriptFunctionName)
             return ScriptFunctionResult.NotHandled;
         // Exactly three parameters, typed number, string and array, are required; any other shape
-        // returns InvalidParameterDataType.
+        // returns InvalidParameter.
         if (function.Parameters.Count != 3 ||
             function.Parameters[0].Type != ScriptFunctionDataType.Number ||
             function.Parameters[1].Type != ScriptFunctionDataType.String ||
             function.Parameters[2].Type != ScriptFunctionDataType.Array)
         {
-            return new ScriptFunctionResult(false, ScriptFunctionError.InvalidParameterDataType);
+            return new ScriptFunctionResult(false, ScriptFunctionError.InvalidParameter);
         }
 
         // The capacity of 2 is only a starting size; AddRange grows the list for the array items.
         var results = new List<ScriptFunctionValue>(2)
         {
             ScriptFunctionValue.FromNumber(checked(function.Parameters[0].Number + 1)),
-            ScriptFunctionValue.FromString(function.Parameters[1].Text.ToUpperInvariant())
+            ScriptFunctionValue.FromString(function.Parameters[1].Text!.ToUpperInvariant())
         };
         // The array's items are added flat after the first two values; for example (4, "ab", [x,
         // y]) gives [5, "AB", x, y].
@@ -716,7 +767,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
 
     private static void SaveLegacyAndSessionState(IExtensionContext context, PanelSnapshot source)
     {
-        int previousCount = context.ApplicationConfig.GetInt32("ManagedPoc", "ExecutionCount", 0, writeWhenMissing: true);
+        int previousCount = context.ApplicationConfig.GetInt32("ManagedPoc", "ExecutionCount", 0, create: true);
         // The default is written when the value is missing, so a first read of 0 must leave the
         // configuration marked as changed.
         if (IsAcceptanceRun && previousCount == 0 && !context.ApplicationConfig.IsChanged)
@@ -726,18 +777,18 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         // The POC does not retain the native handle; post an explicit UI-thread save.
         context.Ui.Post(uiContext =>
         {
-            uiContext.ApplicationConfig.Save(refreshInMemory: false);
+            uiContext.ApplicationConfig.Save(force: false);
             uiContext.Log(ExtensionLogLevel.Information, "C# POC legacy application configuration flushed.");
         });
 
         string sourcePath = source.CurrentPath;
         uint build = context.GetHostInformation().BuildNumber;
-        context.SessionConfig.SetString("ManagedPoc", "LastSourcePath", sourcePath, protect: false);
-        context.SessionConfig.SetUInt32("ManagedPoc", "LastBuild", build, protect: false);
+        context.SessionConfig.SetString("ManagedPoc", "LastSourcePath", sourcePath, history: false);
+        context.SessionConfig.SetUInt32("ManagedPoc", "LastBuild", build, history: false);
         // Reads back the two values just written in the same call, so a false value means the
         // session store did not keep them.
-        bool roundTrip = context.SessionConfig.GetString("ManagedPoc", "LastSourcePath", protected_: false) == sourcePath &&
-            context.SessionConfig.GetUInt32("ManagedPoc", "LastBuild", 0, protected_: false) == build;
+        bool roundTrip = context.SessionConfig.GetString("ManagedPoc", "LastSourcePath", history: false) == sourcePath &&
+            context.SessionConfig.GetUInt32("ManagedPoc", "LastBuild", 0, history: false) == build;
         context.Log(ExtensionLogLevel.Information,
             $"C# POC legacy/session configuration updated; previous legacy count={previousCount}; " +
             $"session round-trip={roundTrip}.");
