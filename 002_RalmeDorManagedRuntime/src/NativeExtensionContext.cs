@@ -136,12 +136,12 @@ internal sealed partial class NativeExtensionContext
     public IStatusService Status => this;
     public ICommandStateService CommandStates => this;
 
-    public string GetPath(PanelReference panel)
+    public string? GetPath(PanelReference panel)
     {
         return GetPanelText(panel, PanelTextPath, 0);
     }
 
-    public string GetFocusedItem(PanelReference panel, bool fullPath = true)
+    public string? GetFocusedItem(PanelReference panel, bool fullPath = true)
     {
         return GetPanelText(panel, PanelTextFocusedItem, fullPath ? PanelTextFullPath : 0);
     }
@@ -363,7 +363,8 @@ internal sealed partial class NativeExtensionContext
         int result,
         int requiredLength,
         int available,
-        int capacity)
+        int capacity,
+        int maximumLength = MaximumConfigurationValueCharacters)
     {
         // The native reply must be either success or BufferTooSmall; BufferTooSmall must report an
         // available value longer than the supplied capacity, and success must fit in it, so a
@@ -371,7 +372,7 @@ internal sealed partial class NativeExtensionContext
         var resultIsValid = result == 0 ||
             result == BufferTooSmall;
         var availabilityIsValid = available is 0 or 1;
-        var lengthIsValid = requiredLength is >= 0 and <= MaximumConfigurationValueCharacters;
+        var lengthIsValid = requiredLength >= 0 && requiredLength <= maximumLength;
         // A missing value must report zero length, so a reply with available 0 and a nonzero
         // length is treated as a broken contract rather than an empty string.
         var valueAvailabilityIsConsistent = available == 1 || requiredLength == 0;
@@ -480,7 +481,7 @@ internal sealed partial class NativeExtensionContext
 
     private static void ValidatePanel(PanelReference panel)
     {
-        if (panel is not (PanelReference.Left or PanelReference.Right))
+        if (panel is not (PanelReference.Source or PanelReference.Target))
             throw new ArgumentOutOfRangeException(nameof(panel));
     }
 
