@@ -272,7 +272,8 @@ internal static unsafe partial class Host
             "viewer" => 1u, "editor" => 2u, "launcher" => 3u,
             _ => throw new FormatException("the handler kind is viewer, editor or launcher"),
         };
-        var paths = MultiString(arguments.Where(argument => !argument.Contains('=')).Select(Resolve).ToList());
+        var pathList = arguments.Where(argument => !argument.Contains('=')).Select(Resolve).ToList();
+        var paths = MultiString(pathList);
         var options = arguments.Where(argument => argument.Contains('=')).Select(argument => argument.Split('=', 2)).ToList();
         var optionBlock = MultiString(options.SelectMany(option => option).ToList());
         fixed (char* pathText = paths)
@@ -281,7 +282,7 @@ internal static unsafe partial class Host
             var invocation = new NativeFileHandlerInvocation
             {
                 Size = (uint)sizeof(NativeFileHandlerInvocation), Kind = kind,
-                PathCount = (uint)arguments.Count(argument => !argument.Contains('=')), Paths = pathText,
+                PathCount = (uint)pathList.Count, Paths = pathText,
                 PathCharacterCount = (uint)paths.Length, OptionCount = (uint)options.Count, Options = optionText,
                 OptionCharacterCount = (uint)optionBlock.Length,
             };
@@ -344,9 +345,7 @@ internal static unsafe partial class Host
         delegate* unmanaged[Stdcall]<ulong, nint, nint, NativeFilePropertyFormatInvocation*, int> format =
             &NativeExports.FormatFileProperty;
         delegate* unmanaged[Stdcall]<ulong, nint, int> close = &NativeExports.CloseFilePropertyProvider;
-        var itemCharacters = new List<char>();
-        var item = Item(path, itemCharacters);
-        var characters = itemCharacters.ToArray();
+        var (item, characters) = ItemOf(path);
         int opened, cancelled = 0;
         fixed (char* itemText = characters)
         fixed (char* idText = id)
@@ -389,9 +388,7 @@ internal static unsafe partial class Host
     {
         delegate* unmanaged[Stdcall]<ulong, nint, NativeFilePropertyExecuteInvocation*, uint*, int> execute =
             &NativeExports.ExecuteFileProperty;
-        var itemCharacters = new List<char>();
-        var item = Item(path, itemCharacters);
-        var characters = itemCharacters.ToArray();
+        var (item, characters) = ItemOf(path);
         uint result;
         fixed (char* itemText = characters)
         fixed (char* idText = id)
@@ -411,9 +408,7 @@ internal static unsafe partial class Host
     private static void Flush(string path)
     {
         delegate* unmanaged[Stdcall]<ulong, nint, NativeFilePropertyOpenInvocation*, int> flush = &NativeExports.FlushFilePropertyCache;
-        var itemCharacters = new List<char>();
-        var item = Item(path, itemCharacters);
-        var characters = itemCharacters.ToArray();
+        var (item, characters) = ItemOf(path);
         fixed (char* itemText = characters)
         {
             var invocation = new NativeFilePropertyOpenInvocation
@@ -496,6 +491,14 @@ internal static unsafe partial class Host
             Print($"{(side == 0 ? "left" : "right")}{(side == ActivePanel ? " (active)" : "")}: {panel.Path}; " +
                   $"focus {panel.Focus ?? "(none)"}; selected [{string.Join(", ", panel.Selection)}]; tabs [{tabs}]");
         }
+    }
+
+    /// <summary>One item and the characters its name and path offsets point into.</summary>
+    private static (NativePanelFileItemSnapshot Item, char[] Characters) ItemOf(string path)
+    {
+        var characters = new List<char>();
+        var item = Item(path, characters);
+        return (item, characters.ToArray());
     }
 
     private static string Arg(List<string> a, int index, string name) =>
