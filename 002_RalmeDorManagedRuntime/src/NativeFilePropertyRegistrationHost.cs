@@ -48,8 +48,8 @@ internal sealed class NativeFilePropertyRegistrationHost : IFilePropertyRegistra
         if (!Enum.IsDefined(property.Alignment)) throw new ArgumentOutOfRangeException(nameof(property.Alignment));
         // Any Options bit outside SupportedOptions is rejected.
         if ((property.Options & ~(FilePropertyOptions)SupportedOptions) is not 0) throw new ArgumentOutOfRangeException(nameof(property.Options));
-        // FileOnly and FolderOnly exclude each other. Either one alone, or neither, is accepted.
-        if ((property.Options & (FilePropertyOptions.FileOnly | FilePropertyOptions.FolderOnly)) == (FilePropertyOptions.FileOnly | FilePropertyOptions.FolderOnly))
+        // FilesOnly and FoldersOnly exclude each other. Either one alone, or neither, is accepted.
+        if ((property.Options & (FilePropertyOptions.FilesOnly | FilePropertyOptions.FoldersOnly)) == (FilePropertyOptions.FilesOnly | FilePropertyOptions.FoldersOnly))
             throw new ArgumentException("A file property cannot be both file-only and folder-only.", nameof(property));
         if (property.Options.HasFlag(FilePropertyOptions.FormatAsFileSize)
             && property.DataType is not FilePropertyDataType.Number)
@@ -57,7 +57,7 @@ internal sealed class NativeFilePropertyRegistrationHost : IFilePropertyRegistra
             throw new ArgumentException("FormatAsFileSize requires a numeric property.", nameof(property));
         }
         if (property.Options.HasFlag(FilePropertyOptions.DisplayDateAsUtc)
-            && property.DataType is not FilePropertyDataType.Date)
+            && property.DataType is not FilePropertyDataType.DateTime)
         {
             throw new ArgumentException("DisplayDateAsUtc requires a date property.", nameof(property));
         }
@@ -74,6 +74,55 @@ internal sealed class NativeFilePropertyRegistrationHost : IFilePropertyRegistra
         if (!_propertyIds.Add(property.Id))
             throw new InvalidOperationException($"Duplicate file-property ID '{property.Id}'.");
         _properties.Add(property);
+    }
+
+    /// <summary>
+    /// Hands the recorded definitions to the host, in definition order, between
+    /// BeginFilePropertyRegistration and EndFilePropertyRegistration; End receives the number of
+    /// properties defined. A definition the host refuses throws, and End is then not called.
+    /// </summary>
+    public unsafe void Commit()
+    {
+        lock (_nativeCallLock)
+        {
+            ThrowIfInactive();
+            CheckHostResult(NativeExports.Services.BeginFilePropertyRegistration(_callContext), "the file-property registration");
+            foreach (var property in _properties)
+            {
+                fixed (char* id = property.Id, displayName = property.DisplayName, category = property.Category,
+                    columnName = property.ColumnName, description = property.Description)
+                {
+                    var definition = new NativeFilePropertyDefinition
+                    {
+                        Size = (uint)sizeof(NativeFilePropertyDefinition),
+                        Type = (uint)property.DataType,
+                        Options = (uint)property.Options,
+                        IdealWidth = property.IdealWidth,
+                        Alignment = (uint)property.Alignment,
+                        Subcategory = property.Subcategory,
+                        PropertyId = id,
+                        PropertyIdLength = property.Id.Length,
+                        DisplayName = displayName,
+                        DisplayNameLength = property.DisplayName.Length,
+                        Category = category,
+                        CategoryLength = property.Category.Length,
+                        ColumnName = columnName,
+                        ColumnNameLength = property.ColumnName.Length,
+                        Description = description,
+                        DescriptionLength = property.Description.Length,
+                    };
+                    CheckHostResult(NativeExports.Services.DefineFileProperty(_callContext, &definition), $"file property '{property.Id}'");
+                }
+            }
+
+            CheckHostResult(NativeExports.Services.EndFilePropertyRegistration(_callContext, _properties.Count), "the end of the file-property registration");
+        }
+    }
+
+    private static void CheckHostResult(int result, string definition)
+    {
+        if (result != 0)
+            throw new InvalidOperationException($"The host refused {definition} (result {result}).");
     }
 
     public void Invalidate()

@@ -28,6 +28,10 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	private const int MaximumCategoryCharacters = 512;
 	private const KeyboardModifiers SupportedModifiers =
 		KeyboardModifiers.Shift | KeyboardModifiers.Control | KeyboardModifiers.Alt;
+	private const CustomCommandExecutionOptions AllExecutionOptions =
+		CustomCommandExecutionOptions.RunIndividually | CustomCommandExecutionOptions.ConfirmBeforeRun |
+		CustomCommandExecutionOptions.ContinueOnError | CustomCommandExecutionOptions.Quiet |
+		CustomCommandExecutionOptions.NoUi;
 	private readonly List<CommandDefinition> _commands = [];
 	private readonly HashSet<string> _commandIds = new(StringComparer.Ordinal);
 	private readonly List<PendingKeyboardBinding> _keyboardBindings = [];
@@ -125,7 +129,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			!Enum.IsDefined(command.ContentKind)
 			|| !Enum.IsDefined(command.ContentSource)
 			|| !Enum.IsDefined(command.Target)
-			|| (command.ExecutionOptions & ~CustomCommandExecutionOptions.All) != 0
+			|| (command.ExecutionOptions & ~AllExecutionOptions) != 0
 		)
 		{
 			throw new ArgumentException(
@@ -214,11 +218,11 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			);
 		}
 
-		// Boolean is allowed as a return type but not as a parameter type.
+		// None is allowed as a return type but not as a parameter type.
 		bool IsSupportedParameter(ScriptFunctionDataType type) =>
 			type is ScriptFunctionDataType.String
 			     or ScriptFunctionDataType.Number
-			     or ScriptFunctionDataType.StringArray;
+			     or ScriptFunctionDataType.Array;
 		foreach (ScriptFunctionDataType parameter in suppliedParameters)
 		{
 			if (!IsSupportedParameter(parameter))
@@ -303,8 +307,8 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	public void Define(FileHandlerDefinition handler)
 	{
 		ArgumentNullException.ThrowIfNull(handler);
-		// Recursive is the only option flag accepted; any other bit is rejected.
-		if (!Enum.IsDefined(handler.Kind) || (handler.Options & ~FileHandlerOptions.Recursive) != 0)
+		// Recommended is the only option flag accepted; any other bit is rejected.
+		if (!Enum.IsDefined(handler.Kind) || (handler.Options & ~FileHandlerOptions.Recommended) != 0)
 		{
 			throw new ArgumentException(
 				"A file handler contains an unsupported kind or option.",
@@ -462,7 +466,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	{
 		ArgumentNullException.ThrowIfNull(placement);
 		ValidateId(placement.CommandId, nameof(placement));
-		if (placement.Menu is not (ApplicationMenu.Main or ApplicationMenu.Toolbar))
+		if (placement.Menu is not (ApplicationMenu.Tools or ApplicationMenu.Toolbar))
 		{
 			throw new ArgumentOutOfRangeException(nameof(placement), "The requested application menu is not supported.");
 		}
@@ -507,9 +511,9 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	{
 		ArgumentNullException.ThrowIfNull(placement);
 		ValidateId(placement.CommandId, nameof(placement));
-		// At least one target bit must be set, and no bit outside ContextMenuTarget.All is
-		// accepted.
-		if (placement.Targets == ContextMenuTarget.None || (placement.Targets & ~ContextMenuTarget.All) != 0)
+		// At least one target bit must be set, and no bit outside ContextMenuTarget.ExplorerPanel
+		// is accepted.
+		if (placement.Targets == ContextMenuTarget.None || (placement.Targets & ~ContextMenuTarget.ExplorerPanel) != 0)
 		{
 			throw new ArgumentOutOfRangeException(nameof(placement), "The requested context-menu target is not supported.");
 		}
@@ -534,7 +538,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		_contextMenuPlacements.Add(placement);
 		_menuEntries.Add(new PendingMenuEntry(
 			4,
-			ApplicationMenu.Main,
+			ApplicationMenu.Tools,
 			placement.CommandId,
 			placement.GroupName ?? string.Empty,
 			string.Empty,
@@ -564,7 +568,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		_tabContextMenuPlacements.Add(placement);
 		_menuEntries.Add(new PendingMenuEntry(
 			5,
-			ApplicationMenu.Main,
+			ApplicationMenu.Tools,
 			placement.CommandId,
 			placement.GroupName ?? string.Empty,
 			string.Empty,
@@ -577,7 +581,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		ValidateId(group.Id, nameof(group));
 		ValidateRequiredText(group.DisplayName, MaximumDisplayNameCharacters, nameof(group));
 		// Groups can be created only for the main menu.
-		if (group.Menu != ApplicationMenu.Main)
+		if (group.Menu != ApplicationMenu.Tools)
 		{
 			throw new ArgumentOutOfRangeException(nameof(group), "The requested application menu is not supported.");
 		}
@@ -600,7 +604,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	public void AddSeparator(MenuSeparatorDefinition separator)
 	{
 		ArgumentNullException.ThrowIfNull(separator);
-		if (separator.Menu is not (ApplicationMenu.Main or ApplicationMenu.Toolbar))
+		if (separator.Menu is not (ApplicationMenu.Tools or ApplicationMenu.Toolbar))
 		{
 			throw new ArgumentOutOfRangeException(nameof(separator), "The requested application menu is not supported.");
 		}
@@ -626,31 +630,174 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			ContextMenuTarget.None));
 	}
 
+	/// <summary>
+	/// Hands every pending list to the host between BeginCommandRegistration and
+	/// EndCommandRegistration, in this order: commands (each followed by its icon), menu
+	/// placements, menu entries, keyboard contexts, keyboard bindings, Custom Commands (each
+	/// followed by its options), Script Functions and file handlers. End receives the extra
+	/// dispatch kinds the extension handles as bits: 1 Custom Commands, 2 Script Functions, 4 file
+	/// handlers. A definition the host refuses throws, and End is then not called.
+	/// </summary>
+	public unsafe void Commit(bool customCommands, bool scriptFunctions, bool fileHandlers)
+	{
+		using var _ = AcquireNativeCall();
+		CheckHostResult(NativeExports.Services.BeginCommandRegistration(_.CallContext), "the command registration");
+		foreach (CommandDefinition command in _commands)
+		{
+			// The category and the two numbers are those of the command's global keyboard binding
+			// and its first default shortcut: empty and zero when the command has none.
+			PendingKeyboardBinding? binding = _keyboardBindings.FirstOrDefault(
+				candidate => candidate.ContextId is null && candidate.CommandId == command.Id);
+			string category = binding?.Category ?? string.Empty;
+			NativeKeyboardShortcut shortcut = binding?.DefaultShortcuts.FirstOrDefault() ?? default;
+			fixed (char* id = command.Id, name = command.DisplayName, description = command.Description,
+				categoryText = category)
+			{
+				CheckHostResult(NativeExports.Services.DefineCommand(_.CallContext, id, command.Id.Length, name,
+					command.DisplayName.Length, description, command.Description.Length, categoryText,
+					category.Length, (int)shortcut.VirtualKey, (int)shortcut.Modifiers), $"command '{command.Id}'");
+				if (command.Icon is not null)
+				{
+					fixed (char* path = command.Icon.PackageRelativePath)
+					{
+						CheckHostResult(NativeExports.Services.DefineCommandIcon(_.CallContext, id, command.Id.Length,
+							path, command.Icon.PackageRelativePath.Length, command.Icon.IconIndex),
+							$"the icon of command '{command.Id}'");
+					}
+				}
+			}
+		}
+
+		foreach (MenuPlacementDefinition placement in _menuPlacements)
+		{
+			fixed (char* id = placement.CommandId)
+			{
+				CheckHostResult(NativeExports.Services.DefineMenuPlacement(_.CallContext, id, placement.CommandId.Length,
+					(int)placement.Menu), $"the menu placement of command '{placement.CommandId}'");
+			}
+		}
+
+		foreach (PendingMenuEntry entry in _menuEntries)
+		{
+			fixed (char* identity = entry.Identity, text = entry.Text, group = entry.Group)
+			{
+				CheckHostResult(NativeExports.Services.DefineMenuEntry(_.CallContext, entry.Kind, (int)entry.Menu,
+					identity, entry.Identity.Length, text, entry.Text.Length, group, entry.Group.Length,
+					(uint)entry.Targets), $"menu entry '{entry.Identity}'");
+			}
+		}
+
+		foreach (KeyboardContextRegistration context in _keyboardContexts.Values)
+		{
+			KeyboardContextDefinition definition = context.Definition;
+			fixed (char* id = definition.Id, name = definition.DisplayName, description = definition.Description)
+			{
+				CheckHostResult(NativeExports.Services.DefineKeyboardContext(_.CallContext, id, definition.Id.Length,
+					(uint)definition.Type, name, definition.DisplayName.Length, description,
+					definition.Description.Length), $"keyboard context '{definition.Id}'");
+			}
+		}
+
+		foreach (PendingKeyboardBinding binding in _keyboardBindings)
+		{
+			fixed (char* contextId = binding.ContextId, commandId = binding.CommandId, category = binding.Category)
+			fixed (NativeKeyboardShortcut* shortcuts = binding.DefaultShortcuts)
+			{
+				int result = binding.ContextId is null
+					? NativeExports.Services.DefineGlobalKeyboardBinding(_.CallContext, commandId,
+						binding.CommandId.Length, category, binding.Category.Length, shortcuts,
+						binding.DefaultShortcuts.Length)
+					: NativeExports.Services.DefineScopedKeyboardBinding(_.CallContext, contextId,
+						binding.ContextId.Length, commandId, binding.CommandId.Length, category,
+						binding.Category.Length, shortcuts, binding.DefaultShortcuts.Length);
+				CheckHostResult(result, $"the keyboard binding of command '{binding.CommandId}'");
+			}
+		}
+
+		foreach (PendingCustomCommand command in _customCommands)
+		{
+			CustomCommandDefinition definition = command.Definition;
+			fixed (char* namespaceName = command.Namespace, name = definition.Name,
+				description = definition.Description)
+			{
+				CheckHostResult(NativeExports.Services.DefineCustomCommand(_.CallContext, namespaceName,
+					command.Namespace.Length, name, definition.Name.Length, description, definition.Description.Length,
+					GetNativeCustomCommandFlags(definition), GetNativeCustomCommandTarget(definition.Target)),
+					$"Custom Command '{command.Namespace}.{definition.Name}'");
+				foreach (CustomCommandOptionDefinition option in command.Options)
+				{
+					fixed (char* optionName = option.Name, optionDescription = option.Description)
+					{
+						CheckHostResult(NativeExports.Services.DefineCustomCommandOption(_.CallContext, namespaceName,
+							command.Namespace.Length, name, definition.Name.Length, optionName, option.Name.Length,
+							optionDescription, option.Description.Length, GetNativeCustomCommandOptionFlags(option)),
+							$"option '{option.Name}' of Custom Command '{command.Namespace}.{definition.Name}'");
+					}
+				}
+			}
+		}
+
+		foreach (PendingScriptFunction function in _scriptFunctions)
+		{
+			ScriptFunctionDefinition definition = function.Definition;
+			uint[] parameterTypes = Array.ConvertAll(function.ParameterTypes, type => (uint)type);
+			fixed (char* id = definition.Id, name = definition.Name)
+			fixed (uint* parameters = parameterTypes)
+			{
+				CheckHostResult(NativeExports.Services.DefineScriptFunction(_.CallContext, id, definition.Id.Length,
+					name, definition.Name.Length, (uint)definition.ReturnType, parameters, parameterTypes.Length),
+					$"Script Function '{definition.Id}'");
+			}
+		}
+
+		foreach (FileHandlerDefinition handler in _fileHandlers)
+		{
+			fixed (char* name = handler.DisplayName, filter = handler.Filter)
+			{
+				CheckHostResult(NativeExports.Services.DefineFileHandler(_.CallContext, (uint)handler.Kind, name,
+					handler.DisplayName.Length, filter, handler.Filter.Length, (uint)handler.Options),
+					$"file handler '{handler.DisplayName}'");
+			}
+		}
+
+		int dispatchKinds = (customCommands ? 1 : 0) | (scriptFunctions ? 2 : 0) | (fileHandlers ? 4 : 0);
+		CheckHostResult(NativeExports.Services.EndCommandRegistration(_.CallContext, dispatchKinds),
+			"the end of the command registration");
+	}
+
+	private static void CheckHostResult(int result, string definition)
+	{
+		if (result != 0)
+		{
+			throw new InvalidOperationException($"The host refused {definition} (result {result}).");
+		}
+	}
+
 	private static uint GetNativeCustomCommandFlags(CustomCommandDefinition command)
 	{
 		// The content kind picks the base value, and the source and execution options are ORed on
-		// top. For example, Shell from a file with RunBackground gives 0x10 | 0x1 | 0x1000 =
-		// 0x1011.
+		// top. For example, FocusedFileItem from the target with RunIndividually gives 0x10 |
+		// 0x1 | 0x1000 = 0x1011.
 		uint flags = command.ContentKind switch
 		{
-			CustomCommandContentKind.Batch => 0x0u,
-			CustomCommandContentKind.Shell => 0x10u,
-			CustomCommandContentKind.LuaScript => 0x20u,
-			CustomCommandContentKind.Copy => 0x40u,
-			CustomCommandContentKind.Move => 0x80u,
-			CustomCommandContentKind.Mirror => 0x100u,
+			CustomCommandContentKind.None => 0x0u,
+			CustomCommandContentKind.FocusedFileItem => 0x10u,
+			CustomCommandContentKind.SelectedFileItems => 0x20u,
+			CustomCommandContentKind.FilePath => 0x40u,
+			CustomCommandContentKind.FolderPath => 0x80u,
+			CustomCommandContentKind.Path => 0x100u,
 			_ => throw new ArgumentOutOfRangeException(nameof(command)),
 		};
-		if (command.ContentSource == CustomCommandContentSource.File) flags |= 0x1u;
-		if ((command.ExecutionOptions & CustomCommandExecutionOptions.RunBackground) != 0)
+		if (command.ContentSource == CustomCommandContentSource.Target) flags |= 0x1u;
+		if ((command.ExecutionOptions & CustomCommandExecutionOptions.RunIndividually) != 0)
 			flags |= 0x1000u;
-		if ((command.ExecutionOptions & CustomCommandExecutionOptions.RefreshUserInterface) != 0)
+		if ((command.ExecutionOptions & CustomCommandExecutionOptions.ConfirmBeforeRun) != 0)
 			flags |= 0x2000u;
-		if ((command.ExecutionOptions & CustomCommandExecutionOptions.PromptForOptions) != 0)
+		if ((command.ExecutionOptions & CustomCommandExecutionOptions.ContinueOnError) != 0)
 			flags |= 0x4000u;
-		if ((command.ExecutionOptions & CustomCommandExecutionOptions.ApplyToChildren) != 0)
+		if ((command.ExecutionOptions & CustomCommandExecutionOptions.Quiet) != 0)
 			flags |= 0x100000u;
-		if ((command.ExecutionOptions & CustomCommandExecutionOptions.ClearPreviousOutput) != 0)
+		if ((command.ExecutionOptions & CustomCommandExecutionOptions.NoUi) != 0)
 			flags |= 0x200000u;
 		return flags;
 	}
@@ -669,11 +816,11 @@ internal sealed class NativeRegistrationHost(nint callContext)
 
 	private static uint GetNativeCustomCommandTarget(CustomCommandTarget target) => target switch
 	{
-		CustomCommandTarget.LeftViewer => 0x800u,
-		CustomCommandTarget.RightViewer => 0x200u,
-		CustomCommandTarget.ActiveViewer => 0x100u,
-		CustomCommandTarget.NoTarget => 0x400u,
-		CustomCommandTarget.ThirdViewer => 0x1000u,
+		CustomCommandTarget.NewInstance => 0x800u,
+		CustomCommandTarget.InactiveInstance => 0x200u,
+		CustomCommandTarget.ActiveInstance => 0x100u,
+		CustomCommandTarget.Any => 0x400u,
+		CustomCommandTarget.FocusedInstance => 0x1000u,
 		_ => throw new ArgumentOutOfRangeException(nameof(target)),
 	};
 
@@ -681,13 +828,13 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	{
 		uint flags = option.Kind switch
 		{
-			CustomCommandOptionKind.String => 0x10u,
-			CustomCommandOptionKind.Path => 0x20u,
+			CustomCommandOptionKind.Text => 0x10u,
+			CustomCommandOptionKind.Color => 0x20u,
 			CustomCommandOptionKind.Boolean => 0x40u,
 			CustomCommandOptionKind.Number => 0x80u,
 			_ => throw new ArgumentOutOfRangeException(nameof(option)),
 		};
-		// Required is ORed onto the kind value. For example, a required Path option gives 0x20 |
+		// Required is ORed onto the kind value. For example, a required Color option gives 0x20 |
 		// 0x1000 = 0x1020.
 		return option.Required ? flags | 0x1000u : flags;
 	}
@@ -742,7 +889,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 
 	private static bool IsSupportedScriptReturnType(ScriptFunctionDataType type) =>
 		type is ScriptFunctionDataType.String or ScriptFunctionDataType.Number
-			or ScriptFunctionDataType.Boolean or ScriptFunctionDataType.StringArray;
+			or ScriptFunctionDataType.None or ScriptFunctionDataType.Array;
 
 	private static void ValidateScriptFunctionName(string value, string parameterName)
 	{
