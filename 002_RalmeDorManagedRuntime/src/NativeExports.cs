@@ -1007,6 +1007,133 @@ public static partial class NativeExports
         }
     }
 
+    /// <summary>
+    /// Runs the action of a property's column for one item. *result is 0 (not handled),
+    /// FilePropertyExecuteHandled, or FilePropertyExecuteHandled | FilePropertyExecuteRefreshItem
+    /// when the host should also refresh the item. Only this call's context may launch.
+    /// </summary>
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
+    public static unsafe int ExecuteFileProperty(
+        ulong instanceHandle,
+        nint callContext,
+        NativeFilePropertyExecuteInvocation* invocation,
+        uint* result)
+    {
+        if (result == null)
+        {
+            return 1;
+        }
+
+        *result = 0;
+        NativeFilePropertyProviderContext? context = null;
+        ProviderHealth? health = null;
+        var started = 0L;
+        try
+        {
+            if (invocation == null ||
+                invocation->Size < (uint)sizeof(NativeFilePropertyExecuteInvocation) ||
+                invocation->Reserved != 0 ||
+                invocation->PropertyIdReserved != 0 ||
+                invocation->CharactersReserved != 0)
+            {
+                return 1;
+            }
+
+            var propertyId = ReadString(invocation->PropertyId, invocation->PropertyIdLength);
+            if (propertyId.Length is > 128 or 0 || propertyId.Contains('\0'))
+            {
+                return 1;
+            }
+
+            var instance = GetFilePropertyInstance(instanceHandle);
+            health = instance.Health;
+            // A disabled provider reports success with the action not handled.
+            if (IsProviderDisabled(health))
+            {
+                return 0;
+            }
+
+            lock (instance.NativeServiceLock)
+            {
+                if (!instance.NativeServicesActive)
+                {
+                    return 1;
+                }
+
+                lock (instance.SyncRoot)
+                {
+                    if (instance.Destroyed)
+                    {
+                        return 1;
+                    }
+
+                    context = new NativeFilePropertyProviderContext(callContext, true);
+                    var item = NativeFilePropertySnapshots.Read(
+                        in invocation->Item,
+                        invocation->ItemCharacters,
+                        invocation->ItemCharacterCount);
+                    started = Stopwatch.GetTimestamp();
+                    var outcome = instance.Extension.Execute(
+                        new FilePropertyExecuteRequest(propertyId, item), context);
+                    *result = outcome switch
+                    {
+                        FilePropertyExecuteResult.NotHandled => 0,
+                        FilePropertyExecuteResult.Handled => FilePropertyExecuteHandled,
+                        FilePropertyExecuteResult.HandledAndRefreshItem =>
+                            FilePropertyExecuteHandled | FilePropertyExecuteRefreshItem,
+                        _ => throw new InvalidOperationException(
+                            "The managed file-property execute result is unsupported.")
+                    };
+                    RecordProviderSuccess(health, callContext, "file-property execute", started);
+                    return 0;
+                }
+            }
+        }
+        catch (Exception exception)
+        {
+            RecordProviderFailure(health, callContext, "file-property execute", exception);
+            return 2;
+        }
+        finally
+        {
+            context?.Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// Answers a file-property result slot: found 0 without a value, or found 1 with the value's
+    /// type and payload (text for String, Number for Number, Real for Double, the UTC FILETIME in
+    /// Number for DateTime). Text over the limit or with a NUL throws before anything is sent. 0
+    /// when the host accepted the answer, 2 when it refused it.
+    /// </summary>
+    private static unsafe int CompleteFilePropertyResult(nint resultContext, FilePropertyValue? value)
+    {
+        if (value is null)
+        {
+            return _services.CompleteFileProperty(resultContext, 0, 0, 0, 0, null, 0) == 0 ? 0 : 2;
+        }
+
+        var text = value.DataType == FilePropertyDataType.String ? value.Text ?? string.Empty : string.Empty;
+        if (text.Length > MaximumFilePropertyTextCharacters || text.Contains('\0'))
+        {
+            throw new InvalidOperationException(
+                "A file-property text value contains an embedded NUL or exceeds the host limit.");
+        }
+
+        var number = value.DataType switch
+        {
+            FilePropertyDataType.Number => value.Number,
+            FilePropertyDataType.DateTime => value.DateTime.ToFileTime(),
+            _ => 0L
+        };
+        var real = value.DataType == FilePropertyDataType.Double ? value.Double : 0.0;
+        fixed (char* characters = text)
+        {
+            return _services.CompleteFileProperty(resultContext, 1, (uint)value.DataType, number, real,
+                characters, text.Length) == 0 ? 0 : 2;
+        }
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     public static int DestroyFilePropertyProvider(ulong instanceHandle, nint callContext)
     {
@@ -1849,7 +1976,7 @@ public static partial class NativeExports
                 if (!Instances.TryGetValue(instanceHandle, out instance))
                 {
                     return CompleteScriptFunctionFailure(resultContext,
-                        ScriptFunctionError.Unavailable);
+                        ScriptFunctionError.FunctionNotImplemented);
                 }
             }
 
@@ -1858,7 +1985,7 @@ public static partial class NativeExports
                 if (!instance.NativeServicesActive)
                 {
                     return CompleteScriptFunctionFailure(resultContext,
-                        ScriptFunctionError.Unavailable);
+                        ScriptFunctionError.FunctionNotImplemented);
                 }
 
                 lock (instance.SyncRoot)
@@ -1866,13 +1993,13 @@ public static partial class NativeExports
                     if (instance.Destroyed)
                     {
                         return CompleteScriptFunctionFailure(resultContext,
-                            ScriptFunctionError.Unavailable);
+                            ScriptFunctionError.FunctionNotImplemented);
                     }
 
                     if (instance.ActiveCallbackDepth != 0)
                     {
                         return CompleteScriptFunctionFailure(resultContext,
-                            ScriptFunctionError.Unavailable);
+                            ScriptFunctionError.FunctionNotImplemented);
                     }
 
                     context = new NativeExtensionContext(
@@ -1906,7 +2033,7 @@ public static partial class NativeExports
                 nameof(ExecuteScriptFunction), exception);
             // A failure after the handler already completed its result still sends a second,
             // failure completion to the same result context.
-            CompleteScriptFunctionFailure(resultContext, ScriptFunctionError.Failed);
+            CompleteScriptFunctionFailure(resultContext, ScriptFunctionError.InvalidData);
             return 3;
         }
         finally
@@ -2405,7 +2532,7 @@ public static partial class NativeExports
             // A late native completion after shutdown must not call back into
             // destroyed managed state.
             operation.Complete(new FileOperationResult(
-                FileOperationOutcome.OperationError, 1223));
+                FileOperationOutcome.Failed, 1223));
         }
     }
 
@@ -3427,6 +3554,81 @@ public static partial class NativeExports
 
         characters.Append(value);
     }
+
+    /// <summary>
+    /// Sends the handler's answer: handled flag, error code and script-result text. Text over the
+    /// limit or with a NUL throws before anything is sent. True when the host accepted it.
+    /// </summary>
+    private static unsafe bool CompleteCustomCommandResult(nint resultContext, CustomCommandResult result)
+    {
+        var text = result.ScriptResult ?? string.Empty;
+        if (text.Length > MaximumCustomCommandScriptResultCharacters || text.Contains('\0'))
+        {
+            throw new InvalidOperationException(
+                "A Custom Command script result contains an embedded NUL or exceeds the host limit.");
+        }
+
+        fixed (char* characters = text)
+        {
+            return _services.CompleteCustomCommand(resultContext, result.Handled ? 1 : 0,
+                result.ErrorCode, characters, text.Length) == 0;
+        }
+    }
+
+    /// <summary>
+    /// Answers not handled with the error code and no text. It also runs on failure paths, so it
+    /// does not throw: 0 when the host accepted the answer, 2 when it refused it.
+    /// </summary>
+    private static unsafe int CompleteCustomCommandFailure(nint resultContext, uint errorCode) =>
+        _services.CompleteCustomCommand(resultContext, 0, errorCode, null, 0) == 0 ? 0 : 2;
+
+    /// <summary>
+    /// A failed result sends its error without a value. A succeeded one must carry a value of the
+    /// declared return type, or no value for None; a mismatch throws before anything is sent. The
+    /// value travels as one NativeScriptValue with its array elements and one character block.
+    /// True when the host accepted the answer.
+    /// </summary>
+    private static unsafe bool CompleteScriptFunctionResult(
+        nint resultContext,
+        ScriptFunctionResult result,
+        ScriptFunctionDataType returnType)
+    {
+        if (!result.Succeeded)
+        {
+            return CompleteScriptFunctionFailure(resultContext, result.Error) == 0;
+        }
+
+        if (returnType == ScriptFunctionDataType.None
+                ? result.Value is not null
+                : result.Value?.Type != returnType)
+        {
+            throw new InvalidOperationException(
+                "The Script Function result does not match its declared return type.");
+        }
+
+        if (result.Value is null)
+        {
+            return _services.CompleteScriptFunction(resultContext, 1, (uint)ScriptFunctionError.None,
+                null, null, 0, null, 0) == 0;
+        }
+
+        var characters = new StringBuilder();
+        var value = ConvertManagedScriptResultValue(result.Value, characters, out var arrayElements);
+        var text = characters.ToString();
+        fixed (NativeScriptValue* elements = arrayElements)
+        fixed (char* textCharacters = text)
+        {
+            return _services.CompleteScriptFunction(resultContext, 1, (uint)ScriptFunctionError.None,
+                &value, elements, (uint)arrayElements.Length, textCharacters, (uint)text.Length) == 0;
+        }
+    }
+
+    /// <summary>
+    /// Answers failure with the error and no value. It also runs on failure paths, so it does not
+    /// throw: 0 when the host accepted the answer, 2 when it refused it.
+    /// </summary>
+    private static unsafe int CompleteScriptFunctionFailure(nint resultContext, ScriptFunctionError error) =>
+        _services.CompleteScriptFunction(resultContext, 0, (uint)error, null, null, 0, null, 0) == 0 ? 0 : 2;
 
     /// <summary>
     /// A return type of None is allowed, for functions that return nothing.
