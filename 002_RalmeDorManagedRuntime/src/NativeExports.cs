@@ -3892,6 +3892,44 @@ public static partial class NativeExports
             }
         }
 
+        public unsafe IExtensionProgress CreateProgress(ExtensionProgressDefinition definition)
+        {
+            ArgumentNullException.ThrowIfNull(definition);
+            ValidateProgressDefinition(definition);
+            lock (_instance.NativeServiceLock)
+            {
+                if (!_instance.NativeServicesActive)
+                {
+                    throw new ObjectDisposedException(nameof(IExtensionLifetime));
+                }
+
+                ulong handle = 0;
+                int result;
+                fixed (char* title = definition.Title)
+                fixed (char* message = definition.Message)
+                {
+                    result = NativeExports.Services.CreateProgress(_instance.CallContext, title,
+                        definition.Title.Length, message, definition.Message.Length, definition.Maximum,
+                        (uint)definition.Unit, &handle);
+                }
+
+                if (result != 0 || handle == 0)
+                {
+                    throw new InvalidOperationException(
+                        $"Native progress creation failed with result {result}.");
+                }
+
+                // Tracked until disposed, so teardown closes any progress window left open.
+                var progress = new NativeExtensionProgress(this, _instance, handle, definition.Maximum);
+                lock (_syncRoot)
+                {
+                    _progressWindows.Add(progress);
+                }
+
+                return progress;
+            }
+        }
+
         internal void BeginStopping()
         {
             lock (_syncRoot)

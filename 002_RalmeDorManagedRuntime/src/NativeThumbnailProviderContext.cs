@@ -19,6 +19,18 @@ internal sealed class NativeThumbnailProviderContext(nint callContext) :
     private readonly object _nativeCallLock = new();
     private bool _active = true;
 
+    public void Log(ExtensionLogLevel level, string message)
+    {
+        ArgumentNullException.ThrowIfNull(message);
+        lock (_nativeCallLock)
+        {
+            if (!_active)
+                throw new ObjectDisposedException(GetType().FullName);
+            NativeExports.Log(_callContext, level,
+                message.Length > MaximumLogCharacters ? message[..MaximumLogCharacters] : message);
+        }
+    }
+
     /// <summary>
     /// Taking the lock means invalidation waits for any native call holding it, so no call starts
     /// against a context that is no longer active.
