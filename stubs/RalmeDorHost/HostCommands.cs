@@ -1,9 +1,9 @@
 // Stand-in for the RalmeDor native file manager: the typed commands, each building a native invocation and calling one export.
 using System.Globalization;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using RalmeDor.ManagedRuntime;
+using RalmeDor.ManagedSdk;
 
 namespace RalmeDor.Host;
 
@@ -154,10 +154,10 @@ internal static unsafe partial class Host
             &NativeExports.ExecuteCustomCommand;
         var dot = command.LastIndexOf('.');
         if (dot <= 0) throw new FormatException("the command is named NS.NAME");
-        var (description, definitionFlags) = CustomCommands.GetValueOrDefault(command, ("", 0u));
-        var kindBits = (definitionFlags & 0x1F0) >> 4;
-        var kind = kindBits == 0 ? 0u : (uint)BitOperations.Log2(kindBits) + 1;
-        var panel = Panels[PanelIndex((int)(definitionFlags & 1))];
+        var definition = CustomCommands.FirstOrDefault(known => $"{known.Namespace}.{known.Name}" == command);
+        var description = definition?.Description ?? "";
+        var kind = (uint)(definition?.ContentKind ?? CustomCommandContentKind.None);
+        var panel = Panels[PanelIndex((int)(definition?.ContentSource ?? CustomCommandContentSource.Source))];
         var focus = panel.Focus is null ? null : Path.Combine(panel.Path, panel.Focus);
         var itemPaths = kind switch
         {
@@ -222,7 +222,9 @@ internal static unsafe partial class Host
     {
         delegate* unmanaged[Stdcall]<ulong, nint, nint, NativeScriptFunctionInvocation*, int> execute =
             &NativeExports.ExecuteScriptFunction;
-        var (id, name, returnType) = ScriptFunctions.GetValueOrDefault(function, (function, function, 0u));
+        var definition = ScriptFunctions.FirstOrDefault(known => known.Id == function || known.Name == function);
+        var (id, name, returnType) = (definition?.Id ?? function, definition?.Name ?? function,
+            (uint)(definition?.ReturnType ?? ScriptFunctionDataType.None));
         var characters = new StringBuilder();
         var elements = new List<NativeScriptValue>();
         var parameters = rawArguments.Select(raw =>
@@ -360,13 +362,19 @@ internal static unsafe partial class Host
             var request = new NativeFilePropertyInvocation
             {
                 Size = (uint)sizeof(NativeFilePropertyInvocation), RequestKind = 1,
-                ExpectedType = FilePropertyTypes.GetValueOrDefault(id), PropertyId = idText, PropertyIdLength = id.Length,
+                ExpectedType = (uint)(FileProperties.FirstOrDefault(known => known.Id == id)?.Type ?? 0), PropertyId = idText, PropertyIdLength = id.Length,
                 Item = item, ItemCharacters = itemText, ItemCharacterCount = (uint)characters.Length,
                 CancellationContext = (nint)(&cancelled),
             };
-            _lastPropertyValue = default;
-            Report($"GetFileProperty {id} raw", get(_properties, CallContext, NextResultContext(), &request));
-            var (payload, number, real) = _lastPropertyValue;
+            var resultContext = NextResultContext();
+            Report($"GetFileProperty {id} raw", get(_properties, CallContext, resultContext, &request));
+            var value = FilePropertyResults.LastOrDefault(result => result.ResultContext == resultContext)?.Value;
+            var (payload, number, real) = value?.DataType switch
+            {
+                FilePropertyDataType.Number => (2u, value.Number, 0d),
+                FilePropertyDataType.Double => (3u, 0L, value.Double),
+                _ => (0u, 0L, 0d),
+            };
             request.RequestKind = 2;
             Report($"GetFileProperty {id} display", get(_properties, CallContext, NextResultContext(), &request));
             if (payload is 2 or 3)

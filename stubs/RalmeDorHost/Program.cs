@@ -120,7 +120,6 @@ internal static unsafe partial class Host
             InstallRegistration(&table);
             InstallPanels(&table);
             InstallStorage(&table);
-            RecordDefinitions(&table);
             delegate* unmanaged[Stdcall]<NativeHostServices*, nint, int> initialize = &NativeExports.Initialize;
             if (Report("Initialize", initialize(&table, CallContext)) != 0) return false;
             _initialized = true;
@@ -253,72 +252,4 @@ internal static unsafe partial class Host
     }
 
     private static nint NextResultContext() => ++_lastResultContext;
-
-    // What the host keeps of the definitions to build later invocations, as a native host does:
-    // each slot below records its input and passes the call on to the registration callback.
-    private static readonly Dictionary<string, uint> FilePropertyTypes = new(StringComparer.Ordinal);
-    private static readonly Dictionary<string, (string Description, uint Flags)> CustomCommands = new(StringComparer.Ordinal);
-    private static readonly Dictionary<string, (string Id, string Name, uint ReturnType)> ScriptFunctions = new(StringComparer.Ordinal);
-    private static delegate* unmanaged[Stdcall]<nint, NativeFilePropertyDefinition*, int> _defineFileProperty;
-    private static delegate* unmanaged[Stdcall]<nint, char*, int, char*, int, char*, int, uint, uint, int> _defineCustomCommand;
-    private static delegate* unmanaged[Stdcall]<nint, char*, int, char*, int, uint, uint*, int, int> _defineScriptFunction;
-    private static delegate* unmanaged[Stdcall]<nint, int, uint, long, double, char*, int, int> _completeFileProperty;
-    private static (uint Payload, long Number, double Real) _lastPropertyValue;
-
-    /// <summary>Puts the recording slots in front of the registration callbacks (left null when missing).</summary>
-    private static void RecordDefinitions(NativeHostServices* table)
-    {
-        _defineFileProperty = table->DefineFileProperty;
-        _defineCustomCommand = table->DefineCustomCommand;
-        _defineScriptFunction = table->DefineScriptFunction;
-        _completeFileProperty = table->CompleteFileProperty;
-        if (_defineFileProperty != null) table->DefineFileProperty = &DefineFileProperty;
-        if (_defineCustomCommand != null) table->DefineCustomCommand = &DefineCustomCommand;
-        if (_defineScriptFunction != null) table->DefineScriptFunction = &DefineScriptFunction;
-        if (_completeFileProperty != null) table->CompleteFileProperty = &CompleteFileProperty;
-    }
-
-    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
-    private static int DefineFileProperty(nint context, NativeFilePropertyDefinition* definition)
-    {
-        var result = _defineFileProperty(context, definition);
-        if (result == Success && definition != null)
-            FilePropertyTypes[Text(definition->PropertyId, definition->PropertyIdLength)] = definition->Type;
-        return result;
-    }
-
-    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
-    private static int DefineCustomCommand(nint context, char* space, int spaceLength, char* name, int nameLength,
-        char* description, int descriptionLength, uint flags, uint target)
-    {
-        var result = _defineCustomCommand(context, space, spaceLength, name, nameLength, description,
-            descriptionLength, flags, target);
-        if (result == Success)
-            CustomCommands[Text(space, spaceLength) + "." + Text(name, nameLength)] =
-                (Text(description, descriptionLength), flags);
-        return result;
-    }
-
-    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
-    private static int DefineScriptFunction(nint context, char* id, int idLength, char* name, int nameLength,
-        uint returnType, uint* parameterTypes, int parameterCount)
-    {
-        var result = _defineScriptFunction(context, id, idLength, name, nameLength, returnType, parameterTypes,
-            parameterCount);
-        if (result == Success)
-        {
-            var function = (Text(id, idLength), Text(name, nameLength), returnType);
-            ScriptFunctions[function.Item1] = ScriptFunctions[function.Item2] = function;
-        }
-
-        return result;
-    }
-
-    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
-    private static int CompleteFileProperty(nint resultContext, int status, uint payload, long number, double real,
-        char* text, int textLength)
-    {
-        _lastPropertyValue = (payload, number, real);
-        return _completeFileProperty(resultContext, status, payload, number, real, text, textLength);
-    }
 }
