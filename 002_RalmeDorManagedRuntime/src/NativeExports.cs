@@ -3788,6 +3788,31 @@ public static partial class NativeExports
 
             ticket.Complete(result);
         }
+
+        /// <summary>
+        /// Asks the host to cancel a tracked operation that it has not completed yet; true when the
+        /// host accepted. After teardown has switched the services off, nothing reaches the host.
+        /// </summary>
+        public unsafe bool RequestFileOperationCancellation(ulong operationId)
+        {
+            lock (NativeServiceLock)
+            {
+                if (!NativeServicesActive)
+                {
+                    return false;
+                }
+
+                int cancelled;
+                var result = _services.CancelTrackedFileOperation(CallContext, operationId, &cancelled);
+                if (result != 0 || cancelled is not (0 or 1))
+                {
+                    throw new InvalidOperationException(
+                        $"Native file-operation cancellation failed with result {result}.");
+                }
+
+                return cancelled == 1;
+            }
+        }
     }
 
     /// <summary>

@@ -694,9 +694,9 @@ internal sealed partial class NativeExtensionContext
         // other cast value is rejected.
         var kind = change.Kind switch
         {
-            FileSystemChangeKind.Created => FileSystemChangeKind.Created,
-            FileSystemChangeKind.Changed => FileSystemChangeKind.Changed,
-            FileSystemChangeKind.Deleted => FileSystemChangeKind.Deleted,
+            FileSystemChangeKind.Added => FileSystemChangeKind.Added,
+            FileSystemChangeKind.Modified => FileSystemChangeKind.Modified,
+            FileSystemChangeKind.Removed => FileSystemChangeKind.Removed,
             FileSystemChangeKind.Renamed => FileSystemChangeKind.Renamed,
             _ => throw new ArgumentOutOfRangeException(nameof(change)),
         };
