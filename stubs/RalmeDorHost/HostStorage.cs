@@ -11,13 +11,13 @@ namespace RalmeDor.Host;
 internal static unsafe partial class Host
 {
     public const int SettingsTooLarge = 4;
-    private const int MaximumSettingsBytes = 4 * 1024 * 1024;
+    private const int MaximumSettingsDocumentBytes = 4 * 1024 * 1024;
     private const uint FileOperationKindMask = 0xFFFF;
     private const uint FileOperationCreateDestination = 0x10000;
-    private const uint ErrorCancelled = 1223;
+    private const uint FileOperationCancelledError = 1223;
     private static readonly string[] FileOperationNames = ["", "copy", "move", "delete", "rename"];
-    private static readonly string[] OutcomeNames = ["", "Succeeded", "PartiallySucceeded", "Failed", "Canceled"];
-    private static readonly string[] ChangeNames = ["", "Added", "Modified", "Removed", "Renamed", "Refresh", "Rescan"];
+    private static readonly string[] FileOperationOutcomeNames = ["", "Succeeded", "PartiallySucceeded", "Failed", "Canceled"];
+    private static readonly string[] FileSystemChangeNames = ["", "Added", "Modified", "Removed", "Renamed", "Refresh", "Rescan"];
     private static readonly string[] SessionTypeNames = ["", "boolean", "uint32", "string", "binary"];
 
     /// <summary>
@@ -89,10 +89,10 @@ internal static unsafe partial class Host
     }
 
     /// <summary>A value as printed: quoted, long ones cut to their first 60 characters.</summary>
-    private static string Quote(string value) =>
+    private static string QuoteValue(string value) =>
         value.Length <= 60 ? $"\"{value}\"" : $"\"{value[..60]}...\" ({value.Length} chars)";
 
-    private static int Fail(string what, Exception exception)
+    private static int StorageFailure(string what, Exception exception)
     {
         Print($"{what}: error {exception.Message}");
         return Failure;
@@ -127,7 +127,7 @@ internal static unsafe partial class Host
             var document = File.ReadAllBytes(path);
             *found = 1;
             *required = document.Length;
-            if (document.Length > MaximumSettingsBytes) return SettingsTooLarge;
+            if (document.Length > MaximumSettingsDocumentBytes) return SettingsTooLarge;
             if (document.Length > capacity) return BufferTooSmall;
             document.CopyTo(new Span<byte>(buffer, capacity));
             Print($"settings read {Path.GetFileName(path)}: {document.Length} bytes");
@@ -135,7 +135,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("settings read", exception);
+            return StorageFailure("settings read", exception);
         }
     }
 
@@ -146,7 +146,7 @@ internal static unsafe partial class Host
         {
             var path = SettingsPath(name, nameLength);
             if (path is null || length < 0 || (data == null && length > 0)) return Failure;
-            if (length > MaximumSettingsBytes)
+            if (length > MaximumSettingsDocumentBytes)
             {
                 Print($"settings write {Path.GetFileName(path)}: too large ({length} bytes)");
                 return SettingsTooLarge;
@@ -159,7 +159,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("settings write", exception);
+            return StorageFailure("settings write", exception);
         }
     }
 
@@ -177,21 +177,21 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("settings delete", exception);
+            return StorageFailure("settings delete", exception);
         }
     }
 
     // Application configuration: DataDirectory/config.xml, elements along the '/'-separated path
     // under the root, values as attributes; changes stay in memory until a save.
 
-    private static string ConfigPath => Path.Combine(DataDirectory, "config.xml");
+    private static string ApplicationConfigPath => Path.Combine(DataDirectory, "config.xml");
 
-    private static XDocument Config() =>
-        _config ??= File.Exists(ConfigPath) ? XDocument.Load(ConfigPath) : new XDocument(new XElement("config"));
+    private static XDocument ApplicationConfigDocument() =>
+        _config ??= File.Exists(ApplicationConfigPath) ? XDocument.Load(ApplicationConfigPath) : new XDocument(new XElement("config"));
 
-    private static XElement? ConfigElement(string path, bool create)
+    private static XElement? ApplicationConfigElement(string path, bool create)
     {
-        var element = Config().Root!;
+        var element = ApplicationConfigDocument().Root!;
         foreach (var segment in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
             var child = element.Element(segment);
@@ -219,7 +219,7 @@ internal static unsafe partial class Host
             var attribute = Text(name, nameLength);
             lock (StorageLock)
             {
-                var element = ConfigElement(path, create != 0);
+                var element = ApplicationConfigElement(path, create != 0);
                 var value = element?.Attribute(attribute)?.Value;
                 var created = value is null && create != 0;
                 if (created)
@@ -239,13 +239,13 @@ internal static unsafe partial class Host
 
                 var result = Reply(value, buffer, capacity, required);
                 if (result == Success)
-                    Print($"config read {path}@{attribute} = {Quote(value)}{(created ? " (created)" : "")}");
+                    Print($"config read {path}@{attribute} = {QuoteValue(value)}{(created ? " (created)" : "")}");
                 return result;
             }
         }
         catch (Exception exception)
         {
-            return Fail("config read", exception);
+            return StorageFailure("config read", exception);
         }
     }
 
@@ -260,7 +260,7 @@ internal static unsafe partial class Host
             var text = Text(value, valueLength);
             lock (StorageLock)
             {
-                var element = ConfigElement(path, create: true)!;
+                var element = ApplicationConfigElement(path, create: true)!;
                 if (element.Attribute(attribute)?.Value != text)
                 {
                     element.SetAttributeValue(attribute, text);
@@ -268,12 +268,12 @@ internal static unsafe partial class Host
                 }
             }
 
-            Print($"config write {path}@{attribute} = {Quote(text)}");
+            Print($"config write {path}@{attribute} = {QuoteValue(text)}");
             return Success;
         }
         catch (Exception exception)
         {
-            return Fail("config write", exception);
+            return StorageFailure("config write", exception);
         }
     }
 
@@ -300,17 +300,17 @@ internal static unsafe partial class Host
                 if (*value == 1)
                 {
                     Directory.CreateDirectory(DataDirectory);
-                    Config().Save(ConfigPath);
+                    ApplicationConfigDocument().Save(ApplicationConfigPath);
                     _configChanged = false;
                 }
 
-                Print($"config save: {(*value == 1 ? "written " + ConfigPath : "unchanged")}");
+                Print($"config save: {(*value == 1 ? "written " + ApplicationConfigPath : "unchanged")}");
                 return Success;
             }
         }
         catch (Exception exception)
         {
-            return Fail("config save", exception);
+            return StorageFailure("config save", exception);
         }
     }
 
@@ -320,7 +320,7 @@ internal static unsafe partial class Host
 
     private static string SessionPath => Path.Combine(DataDirectory, "session.json");
 
-    private static List<SessionValue> Session() =>
+    private static List<SessionValue> SessionValues() =>
         _session ??= File.Exists(SessionPath)
             ? JsonSerializer.Deserialize<List<SessionValue>>(File.ReadAllText(SessionPath)) ?? []
             : [];
@@ -328,12 +328,12 @@ internal static unsafe partial class Host
     private static void SaveSession()
     {
         Directory.CreateDirectory(DataDirectory);
-        File.WriteAllText(SessionPath, JsonSerializer.Serialize(Session()));
+        File.WriteAllText(SessionPath, JsonSerializer.Serialize(SessionValues()));
     }
 
-    private static string Describe(SessionValue value) => value.Type switch
+    private static string DescribeSessionValue(SessionValue value) => value.Type switch
     {
-        3 => Quote(value.Text ?? ""),
+        3 => QuoteValue(value.Text ?? ""),
         4 => $"{value.Bytes?.Length ?? 0} bytes",
         _ => value.Number.ToString(),
     };
@@ -355,7 +355,7 @@ internal static unsafe partial class Host
             var label = $"session read {keyText}/{nameText}{(history != 0 ? " [history]" : "")}";
             lock (StorageLock)
             {
-                var value = Session().Find(entry => entry.Key == keyText && entry.Name == nameText &&
+                var value = SessionValues().Find(entry => entry.Key == keyText && entry.Name == nameText &&
                     entry.History == (history != 0) && entry.Type == type);
                 *required = 0;
                 *scalar = 0;
@@ -385,13 +385,13 @@ internal static unsafe partial class Host
                     *scalar = value.Number;
                 }
 
-                Print($"{label} = {Describe(value)}");
+                Print($"{label} = {DescribeSessionValue(value)}");
                 return Success;
             }
         }
         catch (Exception exception)
         {
-            return Fail("session read", exception);
+            return StorageFailure("session read", exception);
         }
     }
 
@@ -419,19 +419,19 @@ internal static unsafe partial class Host
             };
             lock (StorageLock)
             {
-                Session().RemoveAll(entry => entry.Key == value.Key && entry.Name == value.Name &&
+                SessionValues().RemoveAll(entry => entry.Key == value.Key && entry.Name == value.Name &&
                     entry.History == value.History);
-                Session().Add(value);
+                SessionValues().Add(value);
                 SaveSession();
             }
 
             Print($"session write {value.Key}/{value.Name}{(value.History ? " [history]" : "")} " +
-                $"{SessionTypeNames[type]} = {Describe(value)}");
+                $"{SessionTypeNames[type]} = {DescribeSessionValue(value)}");
             return Success;
         }
         catch (Exception exception)
         {
-            return Fail("session write", exception);
+            return StorageFailure("session write", exception);
         }
     }
 
@@ -448,7 +448,7 @@ internal static unsafe partial class Host
             int removed;
             lock (StorageLock)
             {
-                removed = Session().RemoveAll(entry => entry.Key == keyText && entry.History);
+                removed = SessionValues().RemoveAll(entry => entry.Key == keyText && entry.History);
                 if (removed > 0) SaveSession();
             }
 
@@ -458,7 +458,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("session clear-history", exception);
+            return StorageFailure("session clear-history", exception);
         }
     }
 
@@ -466,7 +466,7 @@ internal static unsafe partial class Host
     // create the destination directory) runs on disk on the main thread after the call returns;
     // a tracked one is then completed through the CompleteFileOperation export.
 
-    private static string[] Values(char* characters, int length, int count)
+    private static string[] PathList(char* characters, int length, int count)
     {
         var text = Text(characters, length);
         var values = text.Split('\0');
@@ -475,7 +475,7 @@ internal static unsafe partial class Host
         return values[..^1];
     }
 
-    private static int StartOperation(nint context, ulong id, uint operation, char* sources,
+    private static int StartHostFileOperation(nint context, ulong id, uint operation, char* sources,
         int sourcesLength, int sourceCount, char* destination, int destinationLength, char* newNames,
         int newNamesLength, int newNameCount)
     {
@@ -488,9 +488,9 @@ internal static unsafe partial class Host
                 CallContext = context,
                 Kind = kind,
                 CreateDestination = (operation & FileOperationCreateDestination) != 0,
-                Sources = Values(sources, sourcesLength, sourceCount),
+                Sources = PathList(sources, sourcesLength, sourceCount),
                 Destination = Text(destination, destinationLength),
-                NewNames = Values(newNames, newNamesLength, newNameCount),
+                NewNames = PathList(newNames, newNamesLength, newNameCount),
             };
             if (kind is < 1 or > 4 || (operation & ~(FileOperationKindMask | FileOperationCreateDestination)) != 0 ||
                 fileOperation.Sources.Length == 0 ||
@@ -514,7 +514,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail($"file-op {id}", exception);
+            return StorageFailure($"file-op {id}", exception);
         }
     }
 
@@ -522,7 +522,7 @@ internal static unsafe partial class Host
     private static int StartFileOperation(nint context, uint operation, char* sources, int sourcesLength,
         int sourceCount, char* destination, int destinationLength, char* newNames, int newNamesLength,
         int newNameCount) =>
-        StartOperation(context, 0, operation, sources, sourcesLength, sourceCount, destination,
+        StartHostFileOperation(context, 0, operation, sources, sourcesLength, sourceCount, destination,
             destinationLength, newNames, newNamesLength, newNameCount);
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
@@ -531,7 +531,7 @@ internal static unsafe partial class Host
         char* newNames, int newNamesLength, int newNameCount) =>
         operationId == 0
             ? Failure
-            : StartOperation(context, operationId, operation, sources, sourcesLength, sourceCount,
+            : StartHostFileOperation(context, operationId, operation, sources, sourcesLength, sourceCount,
                 destination, destinationLength, newNames, newNamesLength, newNameCount);
 
     /// <summary>
@@ -563,7 +563,7 @@ internal static unsafe partial class Host
         }
 
         uint outcome = 4;
-        var error = ErrorCancelled;
+        var error = FileOperationCancelledError;
         if (!canceled)
         {
             var failed = 0;
@@ -590,7 +590,7 @@ internal static unsafe partial class Host
             FileOperationEventFlags = operation.Kind | outcome << 8;
         }
 
-        Print($"file-op {operation.Id} {FileOperationNames[operation.Kind]}: {OutcomeNames[outcome]} " +
+        Print($"file-op {operation.Id} {FileOperationNames[operation.Kind]}: {FileOperationOutcomeNames[outcome]} " +
             $"error {error} (event flags 0x{FileOperationEventFlags:X})");
         if (operation.Id == 0) return;
         if (!InstanceHandles.TryGetValue(operation.CallContext, out var instance))
@@ -686,7 +686,7 @@ internal static unsafe partial class Host
         var text = Text(path, pathLength);
         var newText = Text(newPath, newPathLength);
         if (kind is < 1 or > 6 || text.Length == 0 || (kind == 4) == (newText.Length == 0)) return Failure;
-        Print($"change {ChangeNames[kind]} {text}{(kind == 4 ? " -> " + newText : "")}");
+        Print($"change {FileSystemChangeNames[kind]} {text}{(kind == 4 ? " -> " + newText : "")}");
         return Success;
     }
 
@@ -723,7 +723,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("file-info", exception);
+            return StorageFailure("file-info", exception);
         }
     }
 
@@ -752,7 +752,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("read-file", exception);
+            return StorageFailure("read-file", exception);
         }
     }
 
@@ -789,7 +789,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("open-file", exception);
+            return StorageFailure("open-file", exception);
         }
     }
 
@@ -828,7 +828,7 @@ internal static unsafe partial class Host
         }
         catch (Exception exception)
         {
-            return Fail("create-folder", exception);
+            return StorageFailure("create-folder", exception);
         }
     }
 }
