@@ -304,7 +304,7 @@ internal static unsafe partial class Host
             "settings" => (2u, 0u),
             "active" => (3u, Arg(a, 0, "on|off").ToLowerInvariant() is "on" or "true" or "yes" or "1" ? 1u : 0),
             "panel" => (4u, PanelEventFlags(Arg(a, 0, "KIND"), a.Count > 1 ? a[1] : null)),
-            "fileop" => (5u, a.Count > 0 ? Number(a[0]) : 0),
+            "fileop" => (5u, a.Count > 0 ? Number(a[0]) : FileOperationEventFlags),
             _ => (Number(kindName), a.Count > 0 ? Number(a[0]) : 0),
         };
         var hostEvent = new NativeHostEvent { Size = (uint)sizeof(NativeHostEvent), Kind = kind, Flags = flags };

@@ -152,6 +152,7 @@ internal static unsafe partial class Host
         ok &= Report("CreateThumbnailProvider", createThumbnails(_thumbnailsExtension, CallContext, &thumbnails),
             $"instance {thumbnails}") == 0;
         (_application, _properties, _thumbnails) = (application, properties, thumbnails);
+        InstanceHandles[CallContext] = application;
         Pump();
         Print($"ready: left {folders[0]}, right {folders[1]}, data {DataDirectory}; type help for the commands");
         return ok;
