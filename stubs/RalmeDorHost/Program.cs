@@ -70,6 +70,7 @@ internal static unsafe partial class Host
     private static string? _samplePath;
     private static ulong _applicationExtension, _propertiesExtension, _thumbnailsExtension;
     private static ulong _application, _properties, _thumbnails;
+    private static readonly Dictionary<string, ulong> _applications = new(StringComparer.Ordinal);
     private static nint _lastResultContext;
 
     /// <summary>Set by the input reader at the end of the input.</summary>
@@ -127,9 +128,9 @@ internal static unsafe partial class Host
 
         if (_samplePath != sample)
         {
-            if (Load(sample, "HostFxrPocExtension", 1, "application", out _applicationExtension) != 0 ||
-                Load(sample, "ManagedPocFileProperties", 2, "file properties", out _propertiesExtension) != 0 ||
-                Load(sample, "ManagedPocThumbnailProvider", 3, "thumbnails", out _thumbnailsExtension) != 0)
+            if (Load(sample, SampleNamespace + "HostFxrPocExtension", 1, "application", out _applicationExtension) != 0 ||
+                Load(sample, SampleNamespace + "ManagedPocFileProperties", 2, "file properties", out _propertiesExtension) != 0 ||
+                Load(sample, SampleNamespace + "ManagedPocThumbnailProvider", 3, "thumbnails", out _thumbnailsExtension) != 0)
             {
                 _samplePath = null;
                 return false;
@@ -214,10 +215,35 @@ internal static unsafe partial class Host
         Pump();
     }
 
-    private static int Load(string assembly, string type, uint kind, string kindName, out ulong handle)
+    /// <summary>
+    /// Makes another application extension the instance that the typed commands drive (the tests'
+    /// own): loaded, registered and created on first use or when fresh, otherwise the instance
+    /// created before. The sample's instance stays alive and is taken back with its type name.
+    /// </summary>
+    internal static bool UseApplication(string assembly, string typeName, bool fresh = false)
+    {
+        delegate* unmanaged[Stdcall]<ulong, nint, int> register = &NativeExports.Register;
+        delegate* unmanaged[Stdcall]<ulong, nint, ulong*, int> create = &NativeExports.Create;
+        _applications.TryAdd(SampleNamespace + "HostFxrPocExtension", _application);
+        if (fresh || !_applications.TryGetValue(typeName, out var instance))
+        {
+            instance = 0;
+            var ok = Load(assembly, typeName, 1, "application", out var extension) == 0 &&
+                Report("Register", register(extension, CallContext)) == 0 &&
+                Report("Create", create(extension, CallContext, &instance), $"instance {instance}") == 0;
+            if (!ok) return false;
+            _applications[typeName] = instance;
+        }
+
+        _application = InstanceHandles[CallContext] = instance;
+        Pump();
+        return true;
+    }
+
+    private static int Load(string assembly, string typeName, uint kind, string kindName, out ulong handle)
     {
         delegate* unmanaged[Stdcall]<nint, char*, int, char*, int, uint, ulong*, int> load = &NativeExports.LoadExtension;
-        var typeName = SampleNamespace + type;
+        var type = typeName[(typeName.LastIndexOf('.') + 1)..];
         ulong loaded;
         fixed (char* path = assembly)
         fixed (char* name = typeName)

@@ -1,0 +1,27 @@
+using Xunit;
+
+namespace RalmeDor.ManagedTests;
+
+[Collection(HostCollection.Name)]
+public sealed class SampleJobsTests
+{
+    [Fact]
+    public void EchoReturnsTheUpperCasedTextAndTheContentPath()
+    {
+        HostFixture.Use(null);
+        HostFixture.Run("focus left focus.txt");
+        var output = HostFixture.Run("custom MC.ManagedPoc.Echo TEXT=ab UPPER");
+        Assert.Contains($"custom result handled=True error=0 \"AB|{Path.Combine(HostFixture.Left, "focus.txt")}\"", output);
+    }
+}
+
+[Collection(HostCollection.Name)]
+public sealed class OwnExtensionTests
+{
+    [Fact]
+    public void ExecuteRunsTheCommand()
+    {
+        HostFixture.Use(typeof(OwnExtension));
+        Assert.Contains("own ran own-plain", HostFixture.Run("run own-plain"));
+    }
+}
