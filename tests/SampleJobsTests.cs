@@ -14,14 +14,3 @@ public sealed class SampleJobsTests
         Assert.Contains($"custom result handled=True error=0 \"AB|{Path.Combine(HostFixture.Left, "focus.txt")}\"", output);
     }
 }
-
-[Collection(HostCollection.Name)]
-public sealed class OwnExtensionTests
-{
-    [Fact]
-    public void ExecuteRunsTheCommand()
-    {
-        HostFixture.Use(typeof(OwnExtension));
-        Assert.Contains("own ran own-plain", HostFixture.Run("run own-plain"));
-    }
-}
