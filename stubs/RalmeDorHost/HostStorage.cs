@@ -692,13 +692,23 @@ internal static unsafe partial class Host
 
     // Provider file access over the real file system.
 
+    /// <summary>
+    /// The host's provider for file access: a drive path such as C:\Source\focus.txt (what the
+    /// native smoke run asks for) is served from the data folder's drives/C/Source/focus.txt; any
+    /// other path is the local file system's.
+    /// </summary>
+    private static string ProviderPath(string path) =>
+        path.Length > 2 && char.IsAsciiLetter(path[0]) && path[1] == ':' && path[2] == '\\'
+            ? Path.Combine([DataDirectory, "drives", path[..1], .. path[3..].Split('\\')])
+            : path;
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static int GetRuntimeFileInfo(nint context, char* path, int pathLength,
         NativeRuntimeFileInfo* info, int* found)
     {
         try
         {
-            var text = Text(path, pathLength);
+            var text = ProviderPath(Text(path, pathLength));
             if (text.Length == 0 || info == null || found == null) return Failure;
             FileSystemInfo item = Directory.Exists(text) ? new DirectoryInfo(text) : new FileInfo(text);
             *found = item.Exists ? 1 : 0;
@@ -733,7 +743,7 @@ internal static unsafe partial class Host
     {
         try
         {
-            var text = Text(path, pathLength);
+            var text = ProviderPath(Text(path, pathLength));
             if (required == null || capacity < 0 || !File.Exists(text))
             {
                 Print($"read-file {text}: missing");
@@ -766,7 +776,7 @@ internal static unsafe partial class Host
     {
         try
         {
-            var text = Text(path, pathLength);
+            var text = ProviderPath(Text(path, pathLength));
             if (required == null || handle == null || !File.Exists(text))
             {
                 Print($"open-file {text}: missing");
