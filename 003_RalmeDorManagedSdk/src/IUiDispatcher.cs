@@ -17,7 +17,7 @@ namespace RalmeDor.ManagedSdk
     {
       ArgumentNullException.ThrowIfNull(callback);
       var result = default(T);
-      this.Invoke(context => result = callback(context));
+      this.Invoke(context => { result = callback(context); });
       return result!;
     }
 
@@ -26,7 +26,7 @@ namespace RalmeDor.ManagedSdk
       ArgumentNullException.ThrowIfNull(callback);
       var result = default(T);
       // The continuation may resume off the UI thread; it only reads result.
-      await this.InvokeAsync(context => result = callback(context))
+      await this.InvokeAsync(context => { result = callback(context); })
         .ConfigureAwait(false);
       return result!;
     }
