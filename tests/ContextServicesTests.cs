@@ -118,15 +118,15 @@ public sealed class ContextServicesTests
         HostFixture.Run("focus left focus.txt");
         HostFixture.Run("cd right ops");
 
-        Assert.Contains("ticket copy started True completed False", HostFixture.Run("run svc-copy"));
-        Assert.Contains("ticket copy Succeeded error 0", OwnHost.Until("ticket copy Succeeded"));
+        var copied = OwnHost.RunUntil("run svc-copy", "ticket copy Succeeded");
+        Assert.Contains("ticket copy started True completed False", copied);
+        Assert.Contains("ticket copy Succeeded error 0", copied);
         Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "focus.txt")));
         Assert.Contains($"fileop Copy Succeeded to {target} from [{Left}/focus.txt] of 1", HostFixture.Run("event fileop"));
 
-        var started = HostFixture.Run("run svc-fileops");
-        Assert.Contains("cancel requested True", started);
-        Assert.Contains("folder True again False", started);
-        var settled = started + OwnHost.Until("ticket move ", "ticket rename ", "ticket delete ", "ticket cancelled ");
+        var settled = OwnHost.RunUntil("run svc-fileops", "ticket move ", "ticket rename ", "ticket delete ", "ticket cancelled ");
+        Assert.Contains("cancel requested True", settled);
+        Assert.Contains("folder True again False", settled);
         Assert.Contains("ticket move Succeeded error 0", settled);
         Assert.Contains("ticket rename Succeeded error 0", settled);
         Assert.Contains("ticket delete PartiallySucceeded error 2", settled);
@@ -200,9 +200,9 @@ public sealed class ContextServicesTests
     public void LifetimeRunsBackgroundTasksLogsAndReportsProgressWithCancellation()
     {
         OwnHost.Reset();
-        var output = HostFixture.Run("run svc-lifetime");
+        var output = OwnHost.RunUntil("run svc-lifetime", "background ran");
         Assert.Contains("log [Warning] logger line", output);
-        Assert.Contains("background ran cancelled False", output + OwnHost.Until("background ran"));
+        Assert.Contains("background ran cancelled False", output);
 
         var progress = HostFixture.Run("run svc-progress");
         var id = progress.Split('\n').Single(line => line.Contains(" open \"Own copy\"")).Split(' ')[1];

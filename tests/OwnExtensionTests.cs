@@ -23,13 +23,12 @@ public sealed class OwnExtensionTests
     public void AsyncCommandRunsAsATrackedTaskAndGetsBackToTheUiThroughThePost()
     {
         OwnHost.Reset();
-        var started = HostFixture.Run("run own-async");
-        Assert.Contains("log [Information] async own-async on ui True", started);
-        Assert.Contains("Execute own-async -> 0", started);
+        var output = OwnHost.RunUntil("run own-async", "async done");
+        Assert.Contains("log [Information] async own-async on ui True", output);
+        Assert.Contains("Execute own-async -> 0", output);
         // Off the UI thread the task's InvokeAsync is a posted work item that the host's pump runs.
-        var finished = OwnHost.Until("async done");
-        Assert.Contains("async continues on ui False", finished);
-        Assert.Contains($"async done ui True {HostFixture.Left}", finished);
+        Assert.Contains("async continues on ui False", output);
+        Assert.Contains($"async done ui True {HostFixture.Left}", output);
     }
 
     [Fact]
@@ -142,14 +141,18 @@ internal static unsafe class OwnHost
         StandIn.ActivePanel = 0;
     }
 
-    /// <summary>Pumps the UI queue until every marker was printed (at most five seconds); returns the output.</summary>
-    public static string Until(params string[] markers)
+    /// <summary>
+    /// Runs the command line, then pumps the UI queue until every marker was printed (at most five
+    /// seconds); returns all the output, that of other threads included.
+    /// </summary>
+    public static string RunUntil(string line, params string[] markers)
     {
         var writer = new StringWriter();
         var previous = StandIn.Out;
         StandIn.Out = writer;
         try
         {
+            StandIn.Execute(line);
             var clock = Stopwatch.StartNew();
             while (clock.ElapsedMilliseconds < 5000)
             {
