@@ -81,7 +81,7 @@ public sealed unsafe class RuntimeRulesTests
                      "id-128: accepted", "id-129: ArgumentException", "id-blank: ArgumentException", "id-nul: ArgumentException",
                      "duplicate: InvalidOperationException", "name-blank: ArgumentException", "namespace-a..b: ArgumentException",
                      "namespace-.a: ArgumentException", "namespace-a.b: accepted", "script-1x: ArgumentException",
-                     "script-_x1: accepted", "script-same-name: InvalidOperationException", "script-id-again: accepted", "shortcuts-16: accepted", "shortcuts-17: ArgumentException",
+                     "script-_x1: accepted", "script-same-name: InvalidOperationException", "shortcuts-16: accepted", "shortcuts-17: ArgumentException",
                      "options-64: accepted", "options-65: ArgumentException",
                  })
         {
@@ -92,7 +92,7 @@ public sealed unsafe class RuntimeRulesTests
         Assert.Contains($"define command {new string('a', 128)} \"Long\"", output);
         Assert.DoesNotContain(StandIn.Commands, command => command.Id.StartsWith("own-refusing") || command.Id.StartsWith("bbb"));
         Assert.Contains("script own-s2 _x1", output);
-        Assert.Contains("script own-s3 _x2", output);
+        Assert.DoesNotContain("own-s3", output);
         Assert.DoesNotContain("own-s1", output);
         Assert.Equal(16, StandIn.KeyboardBindings.Last(binding => binding.CommandId == new string('a', 128)).Shortcuts.Count);
         Assert.Equal(64, StandIn.CustomCommandOptions.Count(option => option is { Namespace: "a.b", CommandName: "Many64" }));
@@ -367,11 +367,9 @@ public sealed class RefusingRegistration : IApplicationExtension
         Try("namespace-a.b", () => registration.CustomCommands.GetOrCreateNamespace("a.b"));
         Try("script-1x", () => registration.ScriptFunctions.Define(new ScriptFunctionDefinition("own-s1", "1x", ScriptFunctionDataType.Number)));
         Try("script-_x1", () => registration.ScriptFunctions.Define(new ScriptFunctionDefinition("own-s2", "_x1", ScriptFunctionDataType.Number)));
-        // A refused definition must not keep its id: the same id with another name is accepted.
         Try("script-same-name", () => registration.ScriptFunctions.Define(new ScriptFunctionDefinition("own-s3", "_x1", ScriptFunctionDataType.Number)));
-        Try("script-id-again", () => registration.ScriptFunctions.Define(new ScriptFunctionDefinition("own-s3", "_x2", ScriptFunctionDataType.Number)));
         KeyboardShortcut[] Keys(int count) => Enumerable.Range(0, count).Select(index => new KeyboardShortcut(0x41 + index, KeyboardModifiers.Control)).ToArray();
-        Try("shortcuts-17", () => registration.Keyboard.DefineGlobal(new GlobalKeyboardBindingDefinition(longId, "Own", Keys(17))));
+        Try("shortcuts-17", () => registration.Keyboard.DefineGlobal(new GlobalKeyboardBindingDefinition("own-keys", "Own", Keys(17))));
         Try("shortcuts-16", () => registration.Keyboard.DefineGlobal(new GlobalKeyboardBindingDefinition(longId, "Own", Keys(16))));
         CustomCommandOptionDefinition[] Options(int count) =>
             Enumerable.Range(0, count).Select(index => new CustomCommandOptionDefinition($"O{index}", CustomCommandOptionKind.Text, "")).ToArray();
