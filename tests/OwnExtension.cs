@@ -88,6 +88,9 @@ public sealed class OwnExtension : IApplicationExtension, IAsyncCommandHandler, 
             case "own-plain":
                 Say(context, $"own ran {commandId}");
                 break;
+            case "own-post":
+                context.Ui.Post(ui => Say(ui, "posted work ran"));
+                break;
             case "own-destroy":
                 // Destroy arrives while this callback runs: it must wait until the callback returns.
                 var destroy = (Func<int>)AppContext.GetData(DestroySlot)!;

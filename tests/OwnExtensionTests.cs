@@ -20,6 +20,21 @@ public sealed class OwnExtensionTests
     }
 
     [Fact]
+    public void UiWorkThatTheHostCancelsNeverRuns()
+    {
+        OwnHost.Reset();
+        var output = HostFixture.Capture(() =>
+        {
+            Assert.Equal(0, OwnHost.Execute("own-post"));
+            StandIn.CancelUiWork();
+            StandIn.Pump();
+        });
+        Assert.Matches(@"ui work item \d+ canceled -> 0", output);
+        Assert.DoesNotContain("posted work ran", output);
+        Assert.Contains("posted work ran", HostFixture.Run("run own-post"));
+    }
+
+    [Fact]
     public void AsyncCommandRunsAsATrackedTaskAndGetsBackToTheUiThroughThePost()
     {
         OwnHost.Reset();
@@ -176,6 +191,13 @@ internal static unsafe class OwnHost
         delegate* unmanaged[Stdcall]<ulong, nint, NativeHostEvent*, int> dispatch = &NativeExports.DispatchHostEvent;
         var hostEvent = new NativeHostEvent { Size = (uint)sizeof(NativeHostEvent), Kind = kind, Flags = flags };
         return dispatch(StandIn.InstanceHandles[1], 1, &hostEvent);
+    }
+
+    /// <summary>Calls the Execute export alone, leaving the UI queue unpumped.</summary>
+    public static int Execute(string commandId)
+    {
+        delegate* unmanaged[Stdcall]<ulong, nint, char*, int, int> execute = &NativeExports.Execute;
+        fixed (char* id = commandId) return execute(StandIn.InstanceHandles[1], 1, id, commandId.Length);
     }
 
     public static int Destroy(ulong instance)

@@ -1,4 +1,5 @@
 // Stand-in for the RalmeDor native file manager: log, host information, UI queue, language texts, host paths, theme, windows, progress and launching.
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -140,13 +141,29 @@ internal static unsafe partial class Host
     }
 
     /// <summary>Queues the work item for the main thread, which runs it through ExecuteUiWorkItem.</summary>
+    /// <summary>The posted UI work items that have not run yet.</summary>
+    private static readonly ConcurrentDictionary<ulong, byte> PendingUiWork = new();
+
+    /// <summary>Cancels every UI work item that has not run yet, as the host does when it stops.</summary>
+    public static void CancelUiWork()
+    {
+        delegate* unmanaged[Stdcall]<ulong, int> cancel = &NativeExports.CancelUiWorkItem;
+        foreach (var workItemId in PendingUiWork.Keys.Order())
+        {
+            if (PendingUiWork.TryRemove(workItemId, out _))
+                Print($"ui work item {workItemId} canceled -> {cancel(workItemId)}");
+        }
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvStdcall)])]
     private static int PostUiWorkItem(nint context, ulong workItemId)
     {
         try
         {
+            PendingUiWork.TryAdd(workItemId, 0);
             MainThreadWork.Add(() =>
             {
+                if (!PendingUiWork.TryRemove(workItemId, out _)) return;
                 delegate* unmanaged[Stdcall]<ulong, int> execute = &NativeExports.ExecuteUiWorkItem;
                 var result = execute(workItemId);
                 if (result != 0) Print($"ui work item {workItemId} failed with {result}");

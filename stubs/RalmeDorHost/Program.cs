@@ -208,6 +208,7 @@ internal static unsafe partial class Host
         delegate* unmanaged[Stdcall]<ulong, nint, int> destroy = &NativeExports.Destroy;
         delegate* unmanaged[Stdcall]<ulong, nint, int> destroyProperties = &NativeExports.DestroyFilePropertyProvider;
         delegate* unmanaged[Stdcall]<ulong, nint, int> destroyThumbnails = &NativeExports.DestroyThumbnailProvider;
+        CancelUiWork();
         if (_application != 0) Report("Destroy", destroy(_application, CallContext));
         if (_properties != 0) Report("DestroyFilePropertyProvider", destroyProperties(_properties, CallContext));
         if (_thumbnails != 0) Report("DestroyThumbnailProvider", destroyThumbnails(_thumbnails, CallContext));
