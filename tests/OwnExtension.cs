@@ -90,6 +90,7 @@ public sealed class OwnExtension : IApplicationExtension, IAsyncCommandHandler, 
                 break;
             case "own-post":
                 context.Ui.Post(ui => Say(ui, "posted work ran"));
+                Say(context, "invoked on ui " + context.Ui.Invoke(ui => ui.Ui.CheckAccess()));
                 break;
             case "own-destroy":
                 // Destroy arrives while this callback runs: it must wait until the callback returns.

@@ -31,7 +31,9 @@ public sealed class OwnExtensionTests
         });
         Assert.Matches(@"ui work item \d+ canceled -> 0", output);
         Assert.DoesNotContain("posted work ran", output);
-        Assert.Contains("posted work ran", HostFixture.Run("run own-post"));
+        var ran = HostFixture.Run("run own-post");
+        Assert.Contains("posted work ran", ran);
+        Assert.Contains("invoked on ui True", ran);
     }
 
     [Fact]
@@ -82,6 +84,15 @@ public sealed class OwnExtensionTests
         });
         Assert.Single(dispatched.Split('\n'), line => line.Contains("PanelStateChangedEvent"));
         Assert.Contains("event on ui True PanelStateChangedEvent { Changes = Path, Focus, Sides = Left, Right }", dispatched);
+        // A panel event whose work item the host cancels does not absorb the next one.
+        var afterCancel = HostFixture.Capture(() =>
+        {
+            Assert.Equal(0, OwnHost.Dispatch(4, 0x10001));
+            StandIn.CancelUiWork();
+            Assert.Equal(0, OwnHost.Dispatch(4, 0x20002));
+            StandIn.Pump();
+        });
+        Assert.Contains("event on ui True PanelStateChangedEvent { Changes = Selection, Sides = Right }", afterCancel);
         // A panel event without a change kind and an unknown kind are refused.
         Assert.Equal(3, OwnHost.Dispatch(4, 0x10000));
         Assert.Equal(3, OwnHost.Dispatch(9, 0));

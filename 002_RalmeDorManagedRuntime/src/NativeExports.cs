@@ -1808,7 +1808,7 @@ public static partial class NativeExports
                     instance.PanelEventQueued = true;
                     try
                     {
-                        QueueUiWorkItem(instance, callbackContext =>
+                        instance.PanelEventWorkItemId = QueueUiWorkItem(instance, callbackContext =>
                         {
                             DispatchPendingPanelEvent(instance, handler, callbackContext);
                         }, null);
@@ -2385,6 +2385,20 @@ public static partial class NativeExports
                     new ObjectDisposedException(nameof(IUiDispatcher),
                         "The host canceled the queued UI operation."),
                     complete: true);
+            if (instance is not null)
+            {
+                // A canceled panel-event item never runs, so its flags are dropped and the next
+                // panel event queues afresh, as when queuing fails.
+                lock (instance.SyncRoot)
+                {
+                    if (instance.PanelEventQueued && instance.PanelEventWorkItemId == workItemId)
+                    {
+                        instance.PanelEventQueued = false;
+                        instance.PendingPanelEventFlags = 0;
+                    }
+                }
+            }
+
             return 0;
         }
         catch (Exception exception)
@@ -3952,6 +3966,7 @@ public static partial class NativeExports
         public bool Destroyed { get; set; }
         public uint PendingPanelEventFlags { get; set; }
         public bool PanelEventQueued { get; set; }
+        public ulong PanelEventWorkItemId { get; set; }
 
         public NativeFileOperationTicket BeginFileOperation()
         {

@@ -237,14 +237,14 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		// The collection expression makes a new array, so later changes to the caller's list do
 		// not affect the stored parameters.
 		ScriptFunctionDataType[] parameterTypes = [.. suppliedParameters];
-		if (!_scriptFunctionIds.Add(function.Id))
+		if (_scriptFunctionIds.Contains(function.Id))
 		{
 			throw new InvalidOperationException($"Script Function id '{function.Id}' is defined more than once.");
 		}
 
 		// Ids and names are tracked separately, and both must be unique across all script
 		// functions of the extension.
-		if (!_scriptFunctionNames.Add(function.Name))
+		if (_scriptFunctionNames.Contains(function.Name))
 		{
 			throw new InvalidOperationException(
 				$"Script Function name '{function.Name}' is defined more than once."
@@ -258,6 +258,9 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			);
 		}
 
+		// The keys are taken only now, so a refused definition leaves nothing behind.
+		_scriptFunctionIds.Add(function.Id);
+		_scriptFunctionNames.Add(function.Name);
 		_scriptFunctions.Add(new PendingScriptFunction(function, parameterTypes));
 	}
 
@@ -343,7 +346,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		// Global bindings are keyed under the empty string. Scoped context ids pass ValidateId,
 		// which rejects empty and whitespace ids, so a global key can never collide with a scoped
 		// one for the same command.
-		if (!_keyboardBindingKeys.Add((string.Empty, binding.CommandId)))
+		if (_keyboardBindingKeys.Contains((string.Empty, binding.CommandId)))
 		{
 			throw new InvalidOperationException($"Command '{binding.CommandId}' has more than one global keyboard binding.");
 		}
@@ -367,6 +370,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 
 		// A null ContextId in the stored record is what marks a binding as global, while its
 		// duplicate key uses the empty string.
+		_keyboardBindingKeys.Add((string.Empty, binding.CommandId));
 		_keyboardBindings.Add(new PendingKeyboardBinding(
 			ContextId: null,
 			binding.CommandId,
@@ -385,7 +389,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 
 		// The same command may be bound once per context and once globally, but never twice in the
 		// same context.
-		if (!_keyboardBindingKeys.Add((contextId, binding.CommandId)))
+		if (_keyboardBindingKeys.Contains((contextId, binding.CommandId)))
 		{
 			throw new InvalidOperationException(
 				$"Command '{binding.CommandId}' has more than one binding in context '{contextId}'.");
@@ -409,6 +413,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			binding.DefaultShortcuts,
 			nameof(binding));
 
+		_keyboardBindingKeys.Add((contextId, binding.CommandId));
 		_keyboardBindings.Add(new PendingKeyboardBinding(
 			contextId,
 			binding.CommandId,
