@@ -152,19 +152,7 @@ internal static unsafe class OwnHost
     public static void Reset()
     {
         HostFixture.Use(typeof(OwnExtension));
-        string[] folders = [HostFixture.Left, HostFixture.Right];
-        for (var side = 0; side < 2; side++)
-        {
-            var panel = StandIn.Panels[side];
-            panel.Tabs.Clear();
-            panel.LockedTabs.Clear();
-            panel.Tabs.Add(folders[side]);
-            panel.ActiveTab = 0;
-            panel.Focus = null;
-            panel.Selection.Clear();
-        }
-
-        StandIn.ActivePanel = 0;
+        StandIn.ResetPanels([HostFixture.Left, HostFixture.Right]);
     }
 
     /// <summary>

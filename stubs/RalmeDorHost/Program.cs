@@ -76,6 +76,23 @@ internal static unsafe partial class Host
     /// <summary>Set by the input reader at the end of the input.</summary>
     public static bool InputEnded { get; set; }
 
+    /// <summary>Each panel shows its folder in one unlocked tab with no focus or selection; left is active.</summary>
+    public static void ResetPanels(string[] folders)
+    {
+        for (var side = 0; side < 2; side++)
+        {
+            var panel = Panels[side];
+            panel.Tabs.Clear();
+            panel.LockedTabs.Clear();
+            panel.Tabs.Add(folders[side]);
+            panel.ActiveTab = 0;
+            panel.Focus = null;
+            panel.Selection.Clear();
+        }
+
+        ActivePanel = 0;
+    }
+
     /// <summary>
     /// Sets the panels and the data folder, initializes the runtime with a full service table
     /// (once per process: the runtime keeps the first table), loads the sample's three extensions
@@ -93,18 +110,7 @@ internal static unsafe partial class Host
             return false;
         }
 
-        for (var side = 0; side < 2; side++)
-        {
-            var panel = Panels[side];
-            panel.Tabs.Clear();
-            panel.LockedTabs.Clear();
-            panel.Tabs.Add(folders[side]);
-            panel.ActiveTab = 0;
-            panel.Focus = null;
-            panel.Selection.Clear();
-        }
-
-        ActivePanel = 0;
+        ResetPanels(folders);
         DataDirectory = Directory.CreateDirectory(Path.GetFullPath(data)).FullName;
         var sample = samplePath is null ? FindSample() : Path.GetFullPath(samplePath);
         if (sample is null || !File.Exists(sample))
