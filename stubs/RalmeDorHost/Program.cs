@@ -116,7 +116,7 @@ internal static unsafe partial class Host
         if (sample is null || !File.Exists(sample))
         {
             Print($"error: the sample assembly {sample ?? SampleAssemblyName} was not found; " +
-                  "build 001_RalmeDorManagedPocSample first or pass --sample PATH");
+                  "build RalmeDor.ManagedPocSample first or pass --sample PATH");
             return false;
         }
 
@@ -269,7 +269,7 @@ internal static unsafe partial class Host
         {
             for (var folder = new DirectoryInfo(start); folder is not null; folder = folder.Parent)
             {
-                var candidate = Path.Combine(folder.FullName, "001_RalmeDorManagedPocSample", "bin", "Debug",
+                var candidate = Path.Combine(folder.FullName, "RalmeDor.ManagedPocSample", "bin", "Debug",
                     "net10.0-windows", SampleAssemblyName);
                 if (File.Exists(candidate)) return candidate;
             }
