@@ -2582,7 +2582,7 @@ public static partial class NativeExports
 
     private static int CompleteDestroy(ManagedInstance instance, nint callContext)
     {
-        bool requestGraphWasReleased;
+        bool destroyDeferred;
         lock (instance.SyncRoot)
         {
             if (instance.Destroyed)
@@ -2600,20 +2600,20 @@ public static partial class NativeExports
                 // the request is recorded here; the callback's finally block sees
                 // EndManagedCallback return true and calls CompleteDestroy again once the depth
                 // falls to zero. That second call does the real teardown.
-                requestGraphWasReleased = true;
+                destroyDeferred = true;
             }
             else
             {
                 instance.DestroyRequested = false;
                 instance.Destroyed = true;
-                requestGraphWasReleased = false;
+                destroyDeferred = false;
             }
         }
 
         // Queued UI work is cancelled at once even when teardown is deferred, so no new UI work
         // item runs against an instance that is about to be destroyed. The method returns 0
         // because the host's handle has already been removed.
-        if (requestGraphWasReleased)
+        if (destroyDeferred)
         {
             CancelPendingUiWork(instance, new ObjectDisposedException(nameof(IUiDispatcher)));
             return 0;
@@ -3270,7 +3270,7 @@ public static partial class NativeExports
         // Offsets are in characters and index the shared ItemCharacters block that all item names
         // and paths are drawn from.
         return length == 0 ? string.Empty :
-            new string((char*)invocation->ItemCharacters + offset, 0,
+            new string(invocation->ItemCharacters + offset, 0,
                 checked((int)length));
     }
 
@@ -4646,11 +4646,11 @@ public static partial class NativeExports
             for (var index = registrations.Count - 1; index >= 0; --index)
             {
                 var registration = registrations[index];
-                var native = false;
+                var closed = false;
                 try
                 {
                     registration.CloseWindow();
-                    native = true;
+                    closed = true;
                 }
                 catch (Exception exception)
                 {
@@ -4660,7 +4660,7 @@ public static partial class NativeExports
 
                 // A handle is unregistered from the host only when its close delegate returned
                 // normally. A throwing close leaves the native registration in place.
-                if (native)
+                if (closed)
                 {
                     TryUnregisterNative(registration.WindowHandle);
                 }

@@ -9,12 +9,12 @@ internal sealed partial class NativeExtensionContext
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(target);
         ValidateText(target, MaximumLaunchTargetCharacters, nameof(target));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var launched = 0;
         int result;
         fixed (char* text = target)
         {
-            result = NativeExports.Services.LaunchTarget(_.CallContext, text, target.Length, &launched);
+            result = NativeExports.Services.LaunchTarget(lease.CallContext, text, target.Length, &launched);
         }
 
         if (result != 0)

@@ -25,12 +25,12 @@ internal sealed partial class NativeExtensionContext
     public unsafe void ShowMessage(string title, string message)
     {
         ValidateDialogText(title, message);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* titlePointer = title)
         fixed (char* messagePointer = message)
         {
             ThrowServiceFailure("message", NativeExports.Services.ShowMessage(
-                _.CallContext, titlePointer, title.Length, messagePointer, message.Length));
+                lease.CallContext, titlePointer, title.Length, messagePointer, message.Length));
         }
     }
 
@@ -58,13 +58,13 @@ internal sealed partial class NativeExtensionContext
         // Style: buttons in bits 0-3, severity in bits 4-7, default button index in bits 8-11.
         var style = (uint)options.Buttons | (uint)options.Severity << 4 | (uint)options.DefaultButton << 8;
         var answer = 0;
-        using (var _ = AcquireNativeCall())
+        using (var lease = AcquireNativeCall())
         {
             fixed (char* titlePointer = options.Title)
             fixed (char* messagePointer = options.Message)
             {
                 ThrowServiceFailure("message box", NativeExports.Services.ShowMessageBox(
-                    _.CallContext,
+                    lease.CallContext,
                     titlePointer,
                     options.Title.Length,
                     messagePointer,
@@ -83,13 +83,13 @@ internal sealed partial class NativeExtensionContext
     {
         ValidateDialogText(title, message);
         var confirmed = 0;
-        using (var _ = AcquireNativeCall())
+        using (var lease = AcquireNativeCall())
         {
             fixed (char* titlePointer = title)
             fixed (char* messagePointer = message)
             {
                 ThrowServiceFailure("confirmation", NativeExports.Services.Confirm(
-                    _.CallContext, titlePointer, title.Length, messagePointer, message.Length, &confirmed));
+                    lease.CallContext, titlePointer, title.Length, messagePointer, message.Length, &confirmed));
             }
         }
 
@@ -104,14 +104,14 @@ internal sealed partial class NativeExtensionContext
         ValidateText(options.InitialDirectory, MaximumFileDialogPathCharacters, nameof(options));
         var buffer = new char[MaximumFileDialogPathCharacters + 1];
         var selected = 0;
-        using (var _ = AcquireNativeCall())
+        using (var lease = AcquireNativeCall())
         {
             fixed (char* titlePointer = options.Title)
             fixed (char* directoryPointer = options.InitialDirectory)
             fixed (char* bufferPointer = buffer)
             {
                 ThrowServiceFailure("folder picker", NativeExports.Services.ShowFolderPicker(
-                    _.CallContext,
+                    lease.CallContext,
                     titlePointer,
                     options.Title.Length,
                     directoryPointer,
@@ -137,7 +137,7 @@ internal sealed partial class NativeExtensionContext
             (options.AddAllFilesFilter ? FileDialogAddAllFiles : 0);
         var buffer = new char[MaximumFileDialogPathCharacters + 1];
         var selected = 0;
-        using (var _ = AcquireNativeCall())
+        using (var lease = AcquireNativeCall())
         {
             fixed (char* extensionPointer = options.DefaultExtension)
             fixed (char* filterPointer = options.Filter)
@@ -146,7 +146,7 @@ internal sealed partial class NativeExtensionContext
             fixed (char* bufferPointer = buffer)
             {
                 ThrowServiceFailure("file dialog", NativeExports.Services.ShowFileDialog(
-                    _.CallContext,
+                    lease.CallContext,
                     kind,
                     extensionPointer,
                     options.DefaultExtension.Length,
@@ -178,7 +178,7 @@ internal sealed partial class NativeExtensionContext
         // The buffer holds MaximumLength characters and the terminator.
         var buffer = new char[options.MaximumLength + 1];
         var accepted = 0;
-        using (var _ = AcquireNativeCall())
+        using (var lease = AcquireNativeCall())
         {
             fixed (char* titlePointer = options.Title)
             fixed (char* promptPointer = options.Prompt)
@@ -187,7 +187,7 @@ internal sealed partial class NativeExtensionContext
             fixed (char* bufferPointer = buffer)
             {
                 ThrowServiceFailure("text prompt", NativeExports.Services.ShowTextPrompt(
-                    _.CallContext,
+                    lease.CallContext,
                     password ? 1 : 0,
                     titlePointer,
                     options.Title.Length,
@@ -220,7 +220,7 @@ internal sealed partial class NativeExtensionContext
         ValidatePanel(panel);
         var items = new NativePanelFileItemSnapshot[MaximumSelectedItems];
         var capacity = InitialServiceTextBufferCharacters;
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         for (var attempt = 0; attempt < MaximumCaptureAttempts; attempt++)
         {
             var characters = new char[capacity];
@@ -230,7 +230,7 @@ internal sealed partial class NativeExtensionContext
             fixed (char* characterPointer = characters)
             {
                 result = NativeExports.Services.GetPanelSnapshot(
-                    _.CallContext,
+                    lease.CallContext,
                     (int)panel,
                     &snapshot,
                     itemPointer,
@@ -262,7 +262,7 @@ internal sealed partial class NativeExtensionContext
         ValidatePanel(panel);
         var tabs = new NativePanelTabSnapshot[MaximumPanelTabs];
         var capacity = InitialServiceTextBufferCharacters;
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         for (var attempt = 0; attempt < MaximumCaptureAttempts; attempt++)
         {
             var characters = new char[capacity];
@@ -271,7 +271,7 @@ internal sealed partial class NativeExtensionContext
             fixed (char* characterPointer = characters)
             {
                 result = NativeExports.Services.GetPanelTabs(
-                    _.CallContext,
+                    lease.CallContext,
                     (int)panel,
                     tabPointer,
                     tabs.Length,
@@ -345,12 +345,12 @@ internal sealed partial class NativeExtensionContext
         if (side is not (PanelSide.Left or PanelSide.Right))
             throw new ArgumentOutOfRangeException(nameof(side));
         var flags = ValidateNavigation(path, focusItem, mode);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pathPointer = path)
         fixed (char* focusPointer = focusItem)
         {
             ThrowPanelActionFailure("show path", NativeExports.Services.ShowPanelPath(
-                _.CallContext,
+                lease.CallContext,
                 (int)side,
                 pathPointer,
                 path.Length,
@@ -403,12 +403,12 @@ internal sealed partial class NativeExtensionContext
         string operation)
     {
         ValidatePanel(panel);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pathPointer = path)
         fixed (char* itemPointer = item)
         {
             ThrowPanelActionFailure(operation, NativeExports.Services.PanelAction(
-                _.CallContext,
+                lease.CallContext,
                 (int)panel,
                 action,
                 pathPointer,
@@ -429,11 +429,11 @@ internal sealed partial class NativeExtensionContext
         ArgumentNullException.ThrowIfNull(paths);
         var values = paths.ToArray();
         var packed = PackPaths(values, (int)MaximumSelectedItems, (int)MaximumSnapshotCharacters, nameof(paths));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pointer = packed)
         {
             ThrowPanelActionFailure(operation, NativeExports.Services.SetPanelSelection(
-                _.CallContext, (int)panel, mode, pointer, packed.Length, values.Length));
+                lease.CallContext, (int)panel, mode, pointer, packed.Length, values.Length));
         }
     }
 
@@ -475,14 +475,14 @@ internal sealed partial class NativeExtensionContext
         string operation)
     {
         var capacity = InitialServiceTextBufferCharacters;
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         for (var attempt = 0; attempt < attempts; attempt++)
         {
             var buffer = new char[capacity];
             int requiredLength = 0, available = 0, result;
             fixed (char* pointer = buffer)
             {
-                result = query(_.CallContext, pointer, capacity, &requiredLength, &available);
+                result = query(lease.CallContext, pointer, capacity, &requiredLength, &available);
             }
 
             ValidateServiceTextMetadata(result, requiredLength, available, capacity, maximumLength);
@@ -498,12 +498,12 @@ internal sealed partial class NativeExtensionContext
     {
         var text = commandId.ToString("D");
         var found = 0;
-        using (var _ = AcquireNativeCall())
+        using (var lease = AcquireNativeCall())
         {
             fixed (char* pointer = text)
             {
                 ThrowServiceFailure("user command", NativeExports.Services.RunUserCommand(
-                    _.CallContext, pointer, text.Length, &found));
+                    lease.CallContext, pointer, text.Length, &found));
             }
         }
 
@@ -515,11 +515,11 @@ internal sealed partial class NativeExtensionContext
     {
         ArgumentNullException.ThrowIfNull(text);
         ValidateText(text, MaximumClipboardTextCharacters, nameof(text));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pointer = text)
         {
             ThrowServiceFailure("clipboard text", NativeExports.Services.SetClipboardText(
-                _.CallContext, pointer, text.Length));
+                lease.CallContext, pointer, text.Length));
         }
     }
 
@@ -537,7 +537,7 @@ internal sealed partial class NativeExtensionContext
     public unsafe IReadOnlyList<string> GetFiles()
     {
         var capacity = InitialServiceTextBufferCharacters;
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         for (var attempt = 0; attempt < MaximumClipboardCaptureAttempts; attempt++)
         {
             var characters = new char[capacity];
@@ -545,7 +545,7 @@ internal sealed partial class NativeExtensionContext
             fixed (char* pointer = characters)
             {
                 result = NativeExports.Services.GetClipboardFiles(
-                    _.CallContext, pointer, capacity, &requiredCharacters, &pathCount);
+                    lease.CallContext, pointer, capacity, &requiredCharacters, &pathCount);
             }
 
             ValidateClipboardFileMetadata(result, requiredCharacters, pathCount, capacity);
@@ -562,33 +562,33 @@ internal sealed partial class NativeExtensionContext
         ArgumentNullException.ThrowIfNull(paths);
         var values = paths.ToArray();
         var packed = PackPaths(values, MaximumClipboardFiles, MaximumClipboardFileCharacters, nameof(paths));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pointer = packed)
         {
             ThrowServiceFailure("clipboard file list", NativeExports.Services.SetClipboardFiles(
-                _.CallContext, pointer, packed.Length, values.Length));
+                lease.CallContext, pointer, packed.Length, values.Length));
         }
     }
 
     public unsafe void RequestRefresh(string commandId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(commandId);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pointer = commandId)
         {
             ThrowServiceFailure("command-state refresh", NativeExports.Services.RequestCommandStateRefresh(
-                _.CallContext, pointer, commandId.Length));
+                lease.CallContext, pointer, commandId.Length));
         }
     }
 
     unsafe void IStatusService.SetText(string text)
     {
         ArgumentNullException.ThrowIfNull(text);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pointer = text)
         {
             ThrowServiceFailure("status text", NativeExports.Services.SetStatusText(
-                _.CallContext, pointer, text.Length));
+                lease.CallContext, pointer, text.Length));
         }
     }
 
@@ -596,11 +596,11 @@ internal sealed partial class NativeExtensionContext
     {
         ArgumentNullException.ThrowIfNull(text);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(durationMilliseconds);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pointer = text)
         {
             ThrowServiceFailure("info tip", NativeExports.Services.ShowInfoTip(
-                _.CallContext, pointer, text.Length, (uint)durationMilliseconds));
+                lease.CallContext, pointer, text.Length, (uint)durationMilliseconds));
         }
     }
 

@@ -25,13 +25,13 @@ internal sealed unsafe partial class NativeExtensionContext
                 nameof(value));
         }
 
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int result;
         fixed (char* namePointer = name)
         fixed (byte* documentPointer = document)
         {
             result = NativeExports.Services.WriteSettings(
-                _.CallContext, namePointer, name.Length, documentPointer, document.Length);
+                lease.CallContext, namePointer, name.Length, documentPointer, document.Length);
         }
 
         if (result == SettingsTooLarge)
@@ -46,13 +46,13 @@ internal sealed unsafe partial class NativeExtensionContext
     public bool Delete(string name)
     {
         ValidateSettingsDocumentName(name);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int deleted;
         int result;
         fixed (char* namePointer = name)
         {
             result = NativeExports.Services.DeleteSettings(
-                _.CallContext, namePointer, name.Length, &deleted);
+                lease.CallContext, namePointer, name.Length, &deleted);
         }
 
         ThrowSettingsFailure("delete", result);
@@ -66,7 +66,7 @@ internal sealed unsafe partial class NativeExtensionContext
     /// </summary>
     private byte[]? ReadSettings(string name)
     {
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var buffer = Array.Empty<byte>();
         for (var attempt = 0; attempt < MaximumSettingsAttempts; attempt++)
         {
@@ -77,7 +77,7 @@ internal sealed unsafe partial class NativeExtensionContext
             fixed (byte* bufferPointer = buffer)
             {
                 result = NativeExports.Services.ReadSettings(
-                    _.CallContext, namePointer, name.Length, bufferPointer, buffer.Length,
+                    lease.CallContext, namePointer, name.Length, bufferPointer, buffer.Length,
                     &required, &found);
             }
 
@@ -105,7 +105,7 @@ internal sealed unsafe partial class NativeExtensionContext
         ValidateApplicationConfigName(name, nameof(name));
         ArgumentNullException.ThrowIfNull(defaultValue);
         ValidateText(defaultValue, MaximumConfigurationValueCharacters, nameof(defaultValue));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var buffer = new char[InitialServiceTextBufferCharacters];
         for (var attempt = 0; attempt < MaximumCaptureAttempts; attempt++)
         {
@@ -118,7 +118,7 @@ internal sealed unsafe partial class NativeExtensionContext
             fixed (char* bufferPointer = buffer)
             {
                 result = NativeExports.Services.ReadApplicationConfig(
-                    _.CallContext, pathPointer, elementPath.Length, namePointer, name.Length,
+                    lease.CallContext, pathPointer, elementPath.Length, namePointer, name.Length,
                     defaultPointer, defaultValue.Length, create ? 1 : 0, bufferPointer,
                     buffer.Length, &required, &available);
             }
@@ -144,14 +144,14 @@ internal sealed unsafe partial class NativeExtensionContext
         ValidateApplicationConfigName(name, nameof(name));
         ArgumentNullException.ThrowIfNull(value);
         ValidateText(value, MaximumConfigurationValueCharacters, nameof(value));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int result;
         fixed (char* pathPointer = elementPath)
         fixed (char* namePointer = name)
         fixed (char* valuePointer = value)
         {
             result = NativeExports.Services.WriteApplicationConfig(
-                _.CallContext, pathPointer, elementPath.Length, namePointer, name.Length,
+                lease.CallContext, pathPointer, elementPath.Length, namePointer, name.Length,
                 valuePointer, value.Length);
         }
 
@@ -168,10 +168,10 @@ internal sealed unsafe partial class NativeExtensionContext
     /// </summary>
     private bool GetApplicationConfigState(int operation, uint argument)
     {
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int value;
         var result = NativeExports.Services.ApplicationConfigState(
-            _.CallContext, operation, argument, &value);
+            lease.CallContext, operation, argument, &value);
         if (result != 0)
         {
             throw new InvalidOperationException(
@@ -186,7 +186,7 @@ internal sealed unsafe partial class NativeExtensionContext
     {
         ValidateSessionKey(key, nameof(key));
         ValidateSessionKey(name, nameof(name));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int required;
         uint scalar;
         int found;
@@ -196,7 +196,7 @@ internal sealed unsafe partial class NativeExtensionContext
         fixed (byte* destinationPointer = destination)
         {
             result = NativeExports.Services.ReadSessionConfig(
-                _.CallContext, SessionBinary, history ? 1 : 0, keyPointer, key.Length,
+                lease.CallContext, SessionBinary, history ? 1 : 0, keyPointer, key.Length,
                 namePointer, name.Length, destinationPointer, destination.Length,
                 &required, &scalar, &found);
         }
@@ -220,13 +220,13 @@ internal sealed unsafe partial class NativeExtensionContext
     public bool ClearHistory(string key)
     {
         ValidateSessionKey(key, nameof(key));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int cleared;
         int result;
         fixed (char* keyPointer = key)
         {
             result = NativeExports.Services.ClearSessionConfig(
-                _.CallContext, keyPointer, key.Length, &cleared);
+                lease.CallContext, keyPointer, key.Length, &cleared);
         }
 
         ThrowSessionFailure("history clear", result);
@@ -242,7 +242,7 @@ internal sealed unsafe partial class NativeExtensionContext
     {
         ValidateSessionKey(key, nameof(key));
         ValidateSessionKey(name, nameof(name));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int required;
         uint scalar;
         int found;
@@ -251,7 +251,7 @@ internal sealed unsafe partial class NativeExtensionContext
         fixed (char* namePointer = name)
         {
             result = NativeExports.Services.ReadSessionConfig(
-                _.CallContext, type, history ? 1 : 0, keyPointer, key.Length, namePointer,
+                lease.CallContext, type, history ? 1 : 0, keyPointer, key.Length, namePointer,
                 name.Length, null, 0, &required, &scalar, &found);
         }
 
@@ -267,7 +267,7 @@ internal sealed unsafe partial class NativeExtensionContext
     /// </summary>
     private string ReadSessionString(string key, string name, bool history)
     {
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var buffer = new char[InitialServiceTextBufferCharacters];
         for (var attempt = 0; attempt < MaximumCaptureAttempts; attempt++)
         {
@@ -280,7 +280,7 @@ internal sealed unsafe partial class NativeExtensionContext
             fixed (char* bufferPointer = buffer)
             {
                 result = NativeExports.Services.ReadSessionConfig(
-                    _.CallContext, SessionString, history ? 1 : 0, keyPointer, key.Length,
+                    lease.CallContext, SessionString, history ? 1 : 0, keyPointer, key.Length,
                     namePointer, name.Length, bufferPointer, buffer.Length * sizeof(char),
                     &required, &scalar, &succeeded);
             }
@@ -309,14 +309,14 @@ internal sealed unsafe partial class NativeExtensionContext
     {
         ValidateSessionKey(key, nameof(key));
         ValidateSessionKey(name, nameof(name));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int result;
         fixed (char* keyPointer = key)
         fixed (char* namePointer = name)
         fixed (byte* dataPointer = data)
         {
             result = NativeExports.Services.WriteSessionConfig(
-                _.CallContext, type, history ? 1 : 0, keyPointer, key.Length, namePointer,
+                lease.CallContext, type, history ? 1 : 0, keyPointer, key.Length, namePointer,
                 name.Length, dataPointer, data.Length, scalar);
         }
 
@@ -341,10 +341,10 @@ internal sealed unsafe partial class NativeExtensionContext
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         ValidateText(path, MaximumFileOperationPathCharacters, nameof(path));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         fixed (char* pathPointer = path)
         {
-            return NativeExports.Services.CreateFolder(_.CallContext, pathPointer, path.Length) == 0;
+            return NativeExports.Services.CreateFolder(lease.CallContext, pathPointer, path.Length) == 0;
         }
     }
 
@@ -379,7 +379,7 @@ internal sealed unsafe partial class NativeExtensionContext
             ? []
             : PackFileOperationValues(newNames, allowSeparators: false, "items");
 
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var ticket = _instance.BeginFileOperation();
         int result;
         fixed (char* sourcesPointer = packedSources)
@@ -387,7 +387,7 @@ internal sealed unsafe partial class NativeExtensionContext
         fixed (char* namesPointer = packedNames)
         {
             result = NativeExports.Services.StartTrackedFileOperation(
-                _.CallContext, ticket.Id, operation | flags, sourcesPointer,
+                lease.CallContext, ticket.Id, operation | flags, sourcesPointer,
                 packedSources.Length, sources.Length, destinationPointer,
                 destinationDirectory.Length, namesPointer, packedNames.Length,
                 newNames?.Count ?? 0);
@@ -412,13 +412,13 @@ internal sealed unsafe partial class NativeExtensionContext
             ArgumentException.ThrowIfNullOrWhiteSpace(newPath);
         newPath ??= string.Empty;
         ValidateText(newPath, MaximumFileOperationPathCharacters, nameof(newPath));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int result;
         fixed (char* pathPointer = path)
         fixed (char* newPathPointer = newPath)
         {
             result = NativeExports.Services.NotifyFileSystemChange(
-                _.CallContext, kind, pathPointer, path.Length, newPathPointer, newPath.Length);
+                lease.CallContext, kind, pathPointer, path.Length, newPathPointer, newPath.Length);
         }
 
         if (result != 0)
@@ -431,14 +431,14 @@ internal sealed unsafe partial class NativeExtensionContext
     public ProviderFileInfo GetInfo(string path)
     {
         ValidateProviderPath(path);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var info = new NativeRuntimeFileInfo { Size = (uint)sizeof(NativeRuntimeFileInfo) };
         int found;
         int result;
         fixed (char* pathPointer = path)
         {
             result = NativeExports.Services.GetRuntimeFileInfo(
-                _.CallContext, pathPointer, path.Length, &info, &found);
+                lease.CallContext, pathPointer, path.Length, &info, &found);
         }
 
         if (result != 0)
@@ -477,7 +477,7 @@ internal sealed unsafe partial class NativeExtensionContext
         ValidateProviderPath(path);
         ArgumentOutOfRangeException.ThrowIfNegative(maximumBytes);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(maximumBytes, MaximumRuntimeFileBytes);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var buffer = Array.Empty<byte>();
         for (var attempt = 0; attempt < MaximumCaptureAttempts; attempt++)
         {
@@ -487,7 +487,7 @@ internal sealed unsafe partial class NativeExtensionContext
             fixed (byte* bufferPointer = buffer)
             {
                 result = NativeExports.Services.ReadRuntimeFile(
-                    _.CallContext, pathPointer, path.Length, bufferPointer, buffer.Length,
+                    lease.CallContext, pathPointer, path.Length, bufferPointer, buffer.Length,
                     &required);
             }
 
@@ -529,7 +529,7 @@ internal sealed unsafe partial class NativeExtensionContext
     public Stream OpenRead(string path)
     {
         ValidateProviderPath(path);
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var buffer = new char[InitialServiceTextBufferCharacters];
         for (var attempt = 0; attempt < MaximumCaptureAttempts; attempt++)
         {
@@ -540,7 +540,7 @@ internal sealed unsafe partial class NativeExtensionContext
             fixed (char* bufferPointer = buffer)
             {
                 result = NativeExports.Services.OpenRuntimeFile(
-                    _.CallContext, pathPointer, path.Length, bufferPointer, buffer.Length,
+                    lease.CallContext, pathPointer, path.Length, bufferPointer, buffer.Length,
                     &required, &handle);
             }
 
@@ -587,8 +587,8 @@ internal sealed unsafe partial class NativeExtensionContext
 
     private void CloseRuntimeFile(ulong handle)
     {
-        using var _ = AcquireNativeCall();
-        var result = NativeExports.Services.CloseRuntimeFile(_.CallContext, handle);
+        using var lease = AcquireNativeCall();
+        var result = NativeExports.Services.CloseRuntimeFile(lease.CallContext, handle);
         if (result != 0)
         {
             throw new InvalidOperationException(

@@ -863,7 +863,7 @@ internal sealed partial class NativeExtensionContext
         var sizeIsValid = snapshot.Size >= (uint)sizeof(NativePanelSnapshot);
         // The reply must describe the panel that was asked for, so a reply for the other side is
         // not returned under the requested reference.
-        var panelMatchesRequest = snapshot.Panel == (uint)(int)requestedPanel;
+        var panelMatchesRequest = snapshot.Panel == (uint)requestedPanel;
         var selectedCountIsValid = snapshot.SelectedItemCount <= MaximumSelectedItems;
         // The total selection count may exceed the returned items when the selection is truncated,
         // but never be smaller than them.

@@ -27,7 +27,7 @@ internal static class NativeFilePropertySnapshots
             || (item.Flags & Valid) is 0
             || (item.Flags & ~SupportedFlags) is not 0
             || characterCount > MaximumItemCharacters
-            || (nint)characters is 0 && characterCount is not 0)
+            || characters == null && characterCount is not 0)
         {
             throw new InvalidOperationException("Native file-property item metadata is invalid.");
         }
@@ -51,8 +51,7 @@ internal static class NativeFilePropertySnapshots
         if ((ulong)offset + length > characterCount)
             throw new InvalidOperationException("Native file-property text offsets are invalid.");
         if (length is 0) return string.Empty;
-        // The offset counts chars and is scaled to bytes: offset 10 gives 20 bytes.
-        var text = new string((char*)((nint)characters + offset * sizeof(char)), 0, checked((int)length));
+        var text = new string(characters + offset, 0, checked((int)length));
         if (text.Contains('\0'))
             throw new InvalidOperationException("Native file-property text contains an embedded NUL.");
         return text;

@@ -28,14 +28,14 @@ internal abstract partial class NativeHostBase
     public void Log(ExtensionLogLevel level, string message)
     {
         ArgumentNullException.ThrowIfNull(message);
-        using var _ = AcquireNativeCall();
-        NativeExports.Log(_.CallContext, level, message);
+        using var lease = AcquireNativeCall();
+        NativeExports.Log(lease.CallContext, level, message);
     }
 
     public HostInformation GetHostInformation()
     {
-        using var _ = AcquireNativeCall();
-        var information = NativeExports.QueryHostInformation(_.CallContext);
+        using var lease = AcquireNativeCall();
+        var information = NativeExports.QueryHostInformation(lease.CallContext);
         return new HostInformation(
             information.BuildNumber,
             information.IsMainThread != 0,
@@ -50,13 +50,13 @@ internal abstract partial class NativeHostBase
     {
         ArgumentNullException.ThrowIfNull(text);
         ValidateLanguageText(text, nameof(text));
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         int result;
         fixed (char* value = text)
         {
             // The last argument names the query the text answers, so a later GetText finds it.
             result = NativeExports.Services.PutLanguageText(
-                _.CallContext, moduleId, textId, value, text.Length, LanguageGetText);
+                lease.CallContext, moduleId, textId, value, text.Length, LanguageGetText);
         }
 
         if (result != 0)
@@ -74,7 +74,7 @@ internal abstract partial class NativeHostBase
 
     public unsafe VisualThemeSnapshot GetCurrent()
     {
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var capacity = InitialFontFamilyCharacters;
         // One retry: a first answer that reports a longer font family name is asked again with a
         // buffer of exactly that size.
@@ -85,7 +85,7 @@ internal abstract partial class NativeHostBase
             int result;
             fixed (char* fontFamily = buffer)
             {
-                result = NativeExports.Services.GetVisualTheme(_.CallContext, &theme, fontFamily, capacity);
+                result = NativeExports.Services.GetVisualTheme(lease.CallContext, &theme, fontFamily, capacity);
             }
 
             var required = theme.RequiredFontFamilyCharacters;
@@ -130,12 +130,12 @@ internal abstract partial class NativeHostBase
 
     private unsafe string GetHostPath(int kind)
     {
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var buffer = new char[MaximumHostPathCharacters];
         var length = 0;
         fixed (char* path = buffer)
         {
-            var result = NativeExports.Services.GetHostPath(_.CallContext, kind, path, buffer.Length, &length);
+            var result = NativeExports.Services.GetHostPath(lease.CallContext, kind, path, buffer.Length, &length);
             if (result != 0)
             {
                 throw new InvalidOperationException($"Native host path query failed with result {result}.");
@@ -154,7 +154,7 @@ internal abstract partial class NativeHostBase
     /// </summary>
     private unsafe string ReadLanguageText(int query, int moduleId, int textId, string text, bool translateOnly)
     {
-        using var _ = AcquireNativeCall();
+        using var lease = AcquireNativeCall();
         var capacity = InitialTranslationBufferCharacters;
         for (var attempt = 0; attempt < MaximumTranslationAttempts; attempt++)
         {
@@ -166,9 +166,9 @@ internal abstract partial class NativeHostBase
             {
                 result = translateOnly
                     ? NativeExports.Services.TranslateText(
-                        _.CallContext, source, text.Length, destination, capacity, &requiredLength)
+                        lease.CallContext, source, text.Length, destination, capacity, &requiredLength)
                     : NativeExports.Services.GetLanguageText(
-                        _.CallContext, query, moduleId, textId, source, text.Length, destination, capacity,
+                        lease.CallContext, query, moduleId, textId, source, text.Length, destination, capacity,
                         &requiredLength);
             }
 

@@ -104,8 +104,8 @@ internal abstract partial class NativeHostBase : IExtensionHost, ILocalizationSe
     {
         get
         {
-            using var _ = AcquireNativeCall();
-            return HostUiLanguage.GetLanguageCode(_.CallContext);
+            using var lease = AcquireNativeCall();
+            return HostUiLanguage.GetLanguageCode(lease.CallContext);
         }
     }
 
@@ -113,9 +113,9 @@ internal abstract partial class NativeHostBase : IExtensionHost, ILocalizationSe
     {
         get
         {
-            using var _ = AcquireNativeCall();
+            using var lease = AcquireNativeCall();
             // Falls back to the thread's CurrentUICulture when the host gives no usable culture.
-            return HostUiLanguage.GetCulture(_.CallContext)
+            return HostUiLanguage.GetCulture(lease.CallContext)
                 ?? System.Globalization.CultureInfo.CurrentUICulture;
         }
     }

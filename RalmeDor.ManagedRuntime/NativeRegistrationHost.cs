@@ -26,6 +26,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	private const int MaximumDisplayNameCharacters = 512;
 	private const int MaximumDescriptionCharacters = 4096;
 	private const int MaximumCategoryCharacters = 512;
+	private const int MaximumIconPathCharacters = 1024;
 	private const KeyboardModifiers SupportedModifiers =
 		KeyboardModifiers.Shift | KeyboardModifiers.Control | KeyboardModifiers.Alt;
 	private const CustomCommandExecutionOptions AllExecutionOptions =
@@ -272,7 +273,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		ValidateText(command.Description, MaximumDescriptionCharacters, nameof(command));
 		if (command.Icon is not null)
 		{
-			ValidateRequiredText(command.Icon.PackageRelativePath, MaximumCommands, nameof(command));
+			ValidateRequiredText(command.Icon.PackageRelativePath, MaximumIconPathCharacters, nameof(command));
 			// Backslashes are turned into forward slashes so one split covers both separators. An
 			// empty segment rejects a leading slash, a trailing slash and doubled separators. "."
 			// and ".." segments are rejected so the path cannot leave the package. For example,
@@ -340,7 +341,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	{
 		ArgumentNullException.ThrowIfNull(binding);
 		ValidateId(binding.CommandId, nameof(binding));
-		ValidateRequiredText(binding.Category, MaximumDisplayNameCharacters, nameof(binding));
+		ValidateRequiredText(binding.Category, MaximumCategoryCharacters, nameof(binding));
 		ArgumentNullException.ThrowIfNull(binding.DefaultShortcuts, $"{nameof(binding)}.{nameof(binding.DefaultShortcuts)}");
 
 		// Global bindings are keyed under the empty string. Scoped context ids pass ValidateId,
@@ -382,7 +383,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	{
 		ArgumentNullException.ThrowIfNull(binding);
 		ValidateId(binding.CommandId, nameof(binding));
-		ValidateRequiredText(binding.Category, MaximumDisplayNameCharacters, nameof(binding));
+		ValidateRequiredText(binding.Category, MaximumCategoryCharacters, nameof(binding));
 		ArgumentNullException.ThrowIfNull(
 			binding.DefaultShortcuts,
 			$"{nameof(binding)}.{nameof(binding.DefaultShortcuts)}");
@@ -645,8 +646,8 @@ internal sealed class NativeRegistrationHost(nint callContext)
 	/// </summary>
 	public unsafe void Commit(bool customCommands, bool scriptFunctions, bool fileHandlers)
 	{
-		using var _ = AcquireNativeCall();
-		CheckHostResult(NativeExports.Services.BeginCommandRegistration(_.CallContext), "the command registration");
+		using var lease = AcquireNativeCall();
+		CheckHostResult(NativeExports.Services.BeginCommandRegistration(lease.CallContext), "the command registration");
 		foreach (CommandDefinition command in _commands)
 		{
 			// The category and the two numbers are those of the command's global keyboard binding
@@ -658,14 +659,14 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			fixed (char* id = command.Id, name = command.DisplayName, description = command.Description,
 				categoryText = category)
 			{
-				CheckHostResult(NativeExports.Services.DefineCommand(_.CallContext, id, command.Id.Length, name,
+				CheckHostResult(NativeExports.Services.DefineCommand(lease.CallContext, id, command.Id.Length, name,
 					command.DisplayName.Length, description, command.Description.Length, categoryText,
 					category.Length, (int)shortcut.VirtualKey, (int)shortcut.Modifiers), $"command '{command.Id}'");
 				if (command.Icon is not null)
 				{
 					fixed (char* path = command.Icon.PackageRelativePath)
 					{
-						CheckHostResult(NativeExports.Services.DefineCommandIcon(_.CallContext, id, command.Id.Length,
+						CheckHostResult(NativeExports.Services.DefineCommandIcon(lease.CallContext, id, command.Id.Length,
 							path, command.Icon.PackageRelativePath.Length, command.Icon.IconIndex),
 							$"the icon of command '{command.Id}'");
 					}
@@ -677,7 +678,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		{
 			fixed (char* id = placement.CommandId)
 			{
-				CheckHostResult(NativeExports.Services.DefineMenuPlacement(_.CallContext, id, placement.CommandId.Length,
+				CheckHostResult(NativeExports.Services.DefineMenuPlacement(lease.CallContext, id, placement.CommandId.Length,
 					(int)placement.Menu), $"the menu placement of command '{placement.CommandId}'");
 			}
 		}
@@ -686,7 +687,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		{
 			fixed (char* identity = entry.Identity, text = entry.Text, group = entry.Group)
 			{
-				CheckHostResult(NativeExports.Services.DefineMenuEntry(_.CallContext, entry.Kind, (int)entry.Menu,
+				CheckHostResult(NativeExports.Services.DefineMenuEntry(lease.CallContext, entry.Kind, (int)entry.Menu,
 					identity, entry.Identity.Length, text, entry.Text.Length, group, entry.Group.Length,
 					(uint)entry.Targets), $"menu entry '{entry.Identity}'");
 			}
@@ -697,7 +698,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			KeyboardContextDefinition definition = context.Definition;
 			fixed (char* id = definition.Id, name = definition.DisplayName, description = definition.Description)
 			{
-				CheckHostResult(NativeExports.Services.DefineKeyboardContext(_.CallContext, id, definition.Id.Length,
+				CheckHostResult(NativeExports.Services.DefineKeyboardContext(lease.CallContext, id, definition.Id.Length,
 					(uint)definition.Type, name, definition.DisplayName.Length, description,
 					definition.Description.Length), $"keyboard context '{definition.Id}'");
 			}
@@ -709,10 +710,10 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			fixed (NativeKeyboardShortcut* shortcuts = binding.DefaultShortcuts)
 			{
 				int result = binding.ContextId is null
-					? NativeExports.Services.DefineGlobalKeyboardBinding(_.CallContext, commandId,
+					? NativeExports.Services.DefineGlobalKeyboardBinding(lease.CallContext, commandId,
 						binding.CommandId.Length, category, binding.Category.Length, shortcuts,
 						binding.DefaultShortcuts.Length)
-					: NativeExports.Services.DefineScopedKeyboardBinding(_.CallContext, contextId,
+					: NativeExports.Services.DefineScopedKeyboardBinding(lease.CallContext, contextId,
 						binding.ContextId.Length, commandId, binding.CommandId.Length, category,
 						binding.Category.Length, shortcuts, binding.DefaultShortcuts.Length);
 				CheckHostResult(result, $"the keyboard binding of command '{binding.CommandId}'");
@@ -725,7 +726,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			fixed (char* namespaceName = command.Namespace, name = definition.Name,
 				description = definition.Description)
 			{
-				CheckHostResult(NativeExports.Services.DefineCustomCommand(_.CallContext, namespaceName,
+				CheckHostResult(NativeExports.Services.DefineCustomCommand(lease.CallContext, namespaceName,
 					command.Namespace.Length, name, definition.Name.Length, description, definition.Description.Length,
 					GetNativeCustomCommandFlags(definition), GetNativeCustomCommandTarget(definition.Target)),
 					$"Custom Command '{command.Namespace}.{definition.Name}'");
@@ -733,7 +734,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 				{
 					fixed (char* optionName = option.Name, optionDescription = option.Description)
 					{
-						CheckHostResult(NativeExports.Services.DefineCustomCommandOption(_.CallContext, namespaceName,
+						CheckHostResult(NativeExports.Services.DefineCustomCommandOption(lease.CallContext, namespaceName,
 							command.Namespace.Length, name, definition.Name.Length, optionName, option.Name.Length,
 							optionDescription, option.Description.Length, GetNativeCustomCommandOptionFlags(option)),
 							$"option '{option.Name}' of Custom Command '{command.Namespace}.{definition.Name}'");
@@ -749,7 +750,7 @@ internal sealed class NativeRegistrationHost(nint callContext)
 			fixed (char* id = definition.Id, name = definition.Name)
 			fixed (uint* parameters = parameterTypes)
 			{
-				CheckHostResult(NativeExports.Services.DefineScriptFunction(_.CallContext, id, definition.Id.Length,
+				CheckHostResult(NativeExports.Services.DefineScriptFunction(lease.CallContext, id, definition.Id.Length,
 					name, definition.Name.Length, (uint)definition.ReturnType, parameters, parameterTypes.Length),
 					$"Script Function '{definition.Id}'");
 			}
@@ -759,14 +760,14 @@ internal sealed class NativeRegistrationHost(nint callContext)
 		{
 			fixed (char* name = handler.DisplayName, filter = handler.Filter)
 			{
-				CheckHostResult(NativeExports.Services.DefineFileHandler(_.CallContext, (uint)handler.Kind, name,
+				CheckHostResult(NativeExports.Services.DefineFileHandler(lease.CallContext, (uint)handler.Kind, name,
 					handler.DisplayName.Length, filter, handler.Filter.Length, (uint)handler.Options),
 					$"file handler '{handler.DisplayName}'");
 			}
 		}
 
 		int dispatchKinds = (customCommands ? 1 : 0) | (scriptFunctions ? 2 : 0) | (fileHandlers ? 4 : 0);
-		CheckHostResult(NativeExports.Services.EndCommandRegistration(_.CallContext, dispatchKinds),
+		CheckHostResult(NativeExports.Services.EndCommandRegistration(lease.CallContext, dispatchKinds),
 			"the end of the command registration");
 	}
 
