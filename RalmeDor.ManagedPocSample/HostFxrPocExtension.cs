@@ -1,18 +1,9 @@
 using System;
-using System.Buffers;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media.TextFormatting;
 using RalmeDor.ManagedSdk;
 
 namespace RalmeDor.ManagedPocSample;
@@ -246,7 +237,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
                 context.VisualTheme.GetCurrent(), WorkspaceKeyboardContextId);
             // Captured as a local so the Closed handler posts through this dispatcher and not
             // through a context that may no longer be current when the window closes.
-            IUiDispatcher postStateRefresh = context.Ui;
+            IUiDispatcher uiDispatcher = context.Ui;
             _workspaceWindow = workspace;
             Volatile.Write(ref _workspaceOpen, 1);
             // A window opened outside normal dispatch cannot drive RalmeDor's
@@ -266,7 +257,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
                 {
                     // Posted instead of run inline, because Closed fires during window teardown
                     // and the command-state refresh then runs on a later UI-thread turn.
-                    postStateRefresh.Post(RequestWorkspaceStateRefresh);
+                    uiDispatcher.Post(RequestWorkspaceStateRefresh);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -380,7 +371,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
             });
             // Only whether some text was entered is kept; the password itself is never stored or
             // logged.
-            bool enteredPassword = !string.IsNullOrEmpty(context.Dialogs.PromptPassword(
+            bool passwordEntered = !string.IsNullOrEmpty(context.Dialogs.PromptPassword(
                 new TextPromptOptions
                 {
                     Title = "Managed password prompt example",
@@ -421,7 +412,7 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
                     selectedFile is null
                         ? "The source-panel path was copied; file selection was cancelled. Label: " + (entered ?? "(none)") + "."
                         : $"The selected file was copied as a file list ({clipboardFiles.Count} item). " +
-                          $"Folder: {folder ?? "(cancelled)"}; password supplied: {enteredPassword}.");
+                          $"Folder: {folder ?? "(cancelled)"}; password supplied: {passwordEntered}.");
                 context.Log(ExtensionLogLevel.Information, "C# POC clipboard text saved: '" + path + "'.");
             }
             return true;
@@ -492,10 +483,10 @@ public sealed class HostFxrPocExtension : IApplicationExtension, ICommandStatePr
         if (!_commandExecuted || !IsAcceptanceRun)
         {
             (sourcePanel, targetPanel) = CapturePanels(context);
-            LogPanelSummary(context, sourcePanel!, targetPanel!);
+            LogPanelSummary(context, sourcePanel, targetPanel);
 
-            SaveSampleState(context, sourcePanel!);
-            SaveLegacyAndSessionState(context, sourcePanel!);
+            SaveSampleState(context, sourcePanel);
+            SaveLegacyAndSessionState(context, sourcePanel);
             context.Log(ExtensionLogLevel.Information, "C# POC command executed.");
         }
         // Set after the capture block so the first acceptance execution still runs it;

@@ -7,7 +7,7 @@ using RalmeDor.ManagedSdk;
 namespace RalmeDor.ManagedPocSample;
 
 /// <summary>
-/// Demonstrates the additive host services without expanding the native C# ABI.
+/// Demonstrates the host services.
 /// Every method uses only public managed SDK operations.
 /// </summary>
 internal static class ManagedHostServiceExamples
@@ -212,8 +212,8 @@ internal static class ManagedHostServiceExamples
     }
 
     /// <summary>
-    /// Exercises every new native callback in normal mode. This remains a temporary
-    /// smoke-only procedure and never runs for an ordinary user command invocation.
+    /// Exercises the host-service callbacks with fixed paths. It runs only in native smoke mode,
+    /// never for an ordinary user command invocation.
     /// </summary>
     internal static void VerifyNativeSmokeExamples(IExtensionContext context)
     {
@@ -293,8 +293,7 @@ internal static class ManagedHostServiceExamples
                 ExtensionLogLevel.Information,
                 $"Managed file-operation workflow created and read {contents.Length} byte(s) from '{sourceInfo.Path}'.");
 
-            IReadOnlyList<string> paths = new[] { sourceFile };
-            IFileOperationTicket copyTicket = context.FileOperations.Copy(paths, copyDestination);
+            IFileOperationTicket copyTicket = context.FileOperations.Copy(new[] { sourceFile }, copyDestination);
             workflow = new FileOperationWorkflow(
                 root,
                 sourceFile,

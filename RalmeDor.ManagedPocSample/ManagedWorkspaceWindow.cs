@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Windows.Markup;
 using RalmeDor.ManagedSdk;
 
@@ -656,7 +654,7 @@ internal static class ManagedWpfWindowSupport
         ArgumentNullException.ThrowIfNull(window);
         // High contrast always forces the light title bar (0), whatever the host dark-mode
         // setting.
-        var value = enabled && !SystemParameters.HighContrast ? 1 : 0;
+        var immersiveDarkMode = enabled && !SystemParameters.HighContrast ? 1 : 0;
         var handle = new WindowInteropHelper(window).Handle;
         // Before SourceInitialized there is no HWND yet, and the call does nothing.
         // EnableDarkTitleBar defers the first call to that event for this reason.
@@ -665,19 +663,18 @@ internal static class ManagedWpfWindowSupport
             return;
         }
 
-        var immersive = value;
         // A non-zero HRESULT from the first attribute id triggers one retry with the alternate id.
         // The result of the retry is not checked.
         if (DwmSetWindowAttribute(
                 handle,
                 DwmUseImmersiveDarkMode,
-                ref immersive,
+                ref immersiveDarkMode,
                 sizeof(int)) != 0)
         {
             DwmSetWindowAttribute(
                 handle,
                 DwmUseImmersiveDarkModeBefore20H1,
-                ref immersive,
+                ref immersiveDarkMode,
                 sizeof(int));
         }
     }
