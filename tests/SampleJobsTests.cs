@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using RalmeDor.ManagedSdk;
 using Xunit;
@@ -78,7 +79,7 @@ public sealed class SampleJobsTests
         var data = HostFixture.Data;
         var create = output.IndexOf("Create -> 0", StringComparison.Ordinal);
         Assert.True(create > 0, output);
-        Assert.Contains("log [Information] C# POC extension instance initialized in build 1; API 1.0; architecture: Unknown; dark mode: False; main thread: True.", output[..create]);
+        Assert.Contains($"log [Information] C# POC extension instance initialized in build 1; API 1.0; architecture: {(RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "X64" : "Unknown")}; dark mode: False; main thread: True.", output[..create]);
         Assert.Contains($"log [Information] C# POC package: '{Path.Combine(data, "Extensions")}'; persistent data: '{Path.Combine(data, "ExtensionData")}'; temporary data: '{Path.Combine(data, "Temp")}'.", output[..create]);
         // The posted work runs after Create returned, when the host pumps its UI queue.
         Assert.Contains("log [Information] C# POC UI dispatcher callback reached main thread: True.", output[create..]);
